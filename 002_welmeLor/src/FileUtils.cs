@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace welmeLor {
+    public class FileUtils {
+
+        public static bool CheckCaseSensitiveFilePath(string partialPath) {
+            bool rval = false;
+            try {
+
+                string  compareFilePath = partialPath.Replace('/', Path.DirectorySeparatorChar);
+                DirectoryInfo dirInfo   = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(partialPath)));
+                
+                foreach (FileInfo fileInfo in dirInfo.EnumerateFiles()) {
+                    if (fileInfo.FullName.Contains(compareFilePath)) {
+                        rval = true;
+                        break;
+                    }
+                }
+
+            } catch (Exception ex) {
+            }
+            return rval;
+        }
+
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Soap;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace welmeLor {
+    public class Serialization {
+
+        public static object LoadXml<T>(string fileName) {
+            object rval = null;
+            try {
+                using (Stream stream = File.OpenRead(fileName)) {
+                    XmlSerializer deserializer = new XmlSerializer(typeof(T));
+                    rval = (T)deserializer.Deserialize(stream);
+                }
+            } catch (Exception ex) {
+            }
+            return rval;
+        }
+
+        public static void SaveXml<T>(T obj, string fileName, bool createDir) {
+            try {
+                string dir = Path.GetDirectoryName(fileName);
+                if (createDir && !string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) {
+                    Directory.CreateDirectory(dir);
+                }
+                using (FileStream fs = File.Create(fileName)) {
+                    XmlSerializer serializer = new XmlSerializer(typeof(T));
+                    XmlWriter outputStream = new XmlTextWriter(fs, System.Text.Encoding.UTF8);
+                    serializer.Serialize(outputStream, obj);
+                }
+            } catch (Exception ex) {
+            }
+        }
+
+        private static string SourceAssemblyShort = "Microsoft.Xna";
+        private static string DestAssemblyFull    = "ExEnCore, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
+
+        /// <summary>
+        /// Redirects types from the source assembly to the destination assembly during deserialization.
+        /// </summary>
+        private sealed class AllowAllAssemblyVersionsDeserializationBinder : SerializationBinder {
+            public override Type BindToType(string assemblyName, string typeName) {
+                Type returntype = null;
+
+                if (assemblyName.Contains(SourceAssemblyShort)) {
+                    assemblyName = DestAssemblyFull;
+                }
+
+                returntype = Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
+
+                return returntype;
+            }
+        }
+
+        public static object LoadBinary(string fileName, string sourceAssemblyShort, string destAssemblyFull) {
+            SourceAssemblyShort = sourceAssemblyShort;
+            DestAssemblyFull    = destAssemblyFull;
+            object rval = null;
+            try {
+                using (FileStream stream = File.OpenRead(fileName)) {
+                    BinaryFormatter deserializer = new BinaryFormatter();
+                    //Allow all assembly versions during deserialization.
+                    deserializer.Binder = new AllowAllAssemblyVersionsDeserializationBinder();
+                    deserializer.AssemblyFormat = FormatterAssemblyStyle.Simple;
+                    rval = (object)deserializer.Deserialize(stream);
+                }
+            } catch (Exception ex) {
+            }
+            return rval;
+        }
+
+        public static void SaveBinary(object obj, string fileName, bool createDir) {
+            try {
+                string dir = Path.GetDirectoryName(fileName);
+                if (createDir && !string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) {
+                    Directory.CreateDirectory(dir);
+                }
+                using (FileStream stream = File.Create(fileName)) {
+                    BinaryFormatter serializer = new BinaryFormatter();
+                    serializer.AssemblyFormat = FormatterAssemblyStyle.Simple;
+                    serializer.Serialize(stream, obj);
+                }
+            } catch (Exception ex) {
+            }
+        }
+
+        public static object LoadSoap(string fileName) {
+            object rval = null;
+            FileStream stream = null;
+            try {
+                stream = File.OpenRead(fileName);
+                SoapFormatter deserializer = new SoapFormatter();
+                rval = deserializer.Deserialize(stream);
+            } catch (Exception ex) {
+            } finally {
+                if (stream != null) {
+                    stream.Close();
+                    stream.Dispose();
+                    stream = null;
+                }
+            }
+            return rval;
+        }
+
+        public static void SaveSoap(object obj, string fileName, bool createDir) {
+            try {
+                string dir = Path.GetDirectoryName(fileName);
+                if (createDir && !string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) {
+                    Directory.CreateDirectory(dir);
+                }
+                using (FileStream stream = File.Create(fileName)) {
+                    SoapFormatter serializer = new SoapFormatter();
+                    serializer.Serialize(stream, obj);
+                }
+            } catch (Exception ex) {
+            }
+        }
+    }
+}
