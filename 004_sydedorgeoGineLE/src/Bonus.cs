@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Audio;
 
-using sydedor.geoGineLE.Entity;
+using static sydedor.geoGineLE.Entity;
 
 namespace sydedor.geoGineLE
 {

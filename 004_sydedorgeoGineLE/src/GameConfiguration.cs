@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-using sydedor.geoGineLE.Entity;
+using static sydedor.geoGineLE.Entity;
 
 namespace sydedor.geoGineLE
 {

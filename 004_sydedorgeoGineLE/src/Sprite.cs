@@ -8,7 +8,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
-using sydedor.geoGineLE.Entity;
+using static sydedor.geoGineLE.Entity;
 
 namespace sydedor.geoGineLE
 {

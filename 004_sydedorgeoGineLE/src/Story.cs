@@ -1,4 +1,3 @@
-using sydedor.geoGineLE.sprite;
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.Content;
