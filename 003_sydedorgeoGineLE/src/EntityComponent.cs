@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Media;
-using Microsoft.Xna.Framework.GamerServices;
 using welmeLor;
 
 
@@ -896,7 +895,7 @@ namespace sydedor.geoGineLE
                                 // Each unit flies toward its mirrored end offset and is frozen in
                                 // behaviour selection meanwhile.
                                 newEntity.Velocity = Vector3.Normalize(endPosition - emitPosition) * newEntity.MaxSpeed;
-                                newEntity.AIType |= Entity.AITypes.FreezedSelect;
+                                newEntity.AIType |= Entity.AITypes.ForceBehaviour;
 
                                 gp.EnemyComponents.Add(newEntity);
                                 unities[unityIndex].Entities[entityIndex] = newEntity;
@@ -909,12 +908,12 @@ namespace sydedor.geoGineLE
                             if (unityEntity.isDestroyed)
                             {
                                 unityEntity.Velocity = Vector3.Zero;
-                                unityEntity.AIType &= ~Entity.AITypes.FreezedSelect;
+                                unityEntity.AIType &= ~Entity.AITypes.ForceBehaviour;
                             }
                             else if (gp.GameTime.TotalGameTime >= unities[unityIndex].StartTime + TimeSpan.FromSeconds(Math.Max(unity.EmitInterval, unityEntity.MaxSpeed != 0 ? unity.EndPositions[entityIndex].Length() / unityEntity.MaxSpeed : 0)))
                             {
                                 unityEntity.Velocity = new Vector3(SpriteEffects == SpriteEffects.FlipHorizontally ? -unityEntity.MaxSpeed : unityEntity.MaxSpeed, 0, 0);
-                                unityEntity.AIType &= ~Entity.AITypes.FreezedSelect;
+                                unityEntity.AIType &= ~Entity.AITypes.ForceBehaviour;
                             }
                         }
 					}
@@ -955,7 +954,7 @@ namespace sydedor.geoGineLE
 				if (unityEntityComponent != null)
 				{
 					unityEntityComponent.Velocity = unityEntityComponent.isDestroyed ? Vector3.Zero : new Vector3(SpriteEffects == SpriteEffects.FlipHorizontally ? -unityEntityComponent.MaxSpeed : unityEntityComponent.MaxSpeed, 0, 0);
-					unityEntityComponent.AIType &= ~Entity.AITypes.FreezedSelect;
+					unityEntityComponent.AIType &= ~Entity.AITypes.ForceBehaviour;
 				}
 			}
 		}
@@ -998,7 +997,7 @@ namespace sydedor.geoGineLE
         public void AIEnemy(GameTime gameTime, bool isInView)
         {
             // Steering around obstacles is tried only while moving at cruise speed, within 0.01.
-            if ((AIType & Entity.AITypes.FreezedRotation) != 0)
+            if ((AIType & Entity.AITypes.Tentacle) != 0)
             {
                 float currentVelocity = Velocity.Length();
                 if (currentVelocity > 0 && Math.Abs(currentVelocity - MaxSpeed) < 0.01f)
@@ -1028,7 +1027,7 @@ namespace sydedor.geoGineLE
             // A switch happens when the current animation has reached its last frame, the minimum
             // duration is over, selection is not frozen and there is more than one behaviour. It
             // is forced at once when Health leaves the behaviour's [HealthMin, HealthMax].
-            if ((((AIType & Entity.AITypes.FreezedSelect) == 0) && (Entity.Behaviours.Length > 1) && (Sprite != null && Sprite.FrameIndex == Sprite.FrameCount - 1) && gameTime.TotalGameTime.TotalSeconds >= currentBehaviourEndTime) ||
+            if ((((AIType & Entity.AITypes.ForceBehaviour) == 0) && (Entity.Behaviours.Length > 1) && (Sprite != null && Sprite.FrameIndex == Sprite.FrameCount - 1) && gameTime.TotalGameTime.TotalSeconds >= currentBehaviourEndTime) ||
                 Health < Entity.Behaviours[CurrentBehaviour].HealthMin || Health > Entity.Behaviours[CurrentBehaviour].HealthMax)
             {
                 // Next is 1-based; 0 means a weighted random pick.
@@ -1381,10 +1380,10 @@ namespace sydedor.geoGineLE
 
                 if (weaponIdx >= 0)
                 {
-                    // In AllGunPorts mode every eligible, charged port fires and each shot costs
+                    // In All mode every eligible, charged port fires and each shot costs
                     // one round. Otherwise only the first eligible port fires and all ports
                     // carrying the weapon flash.
-                    bool useAllGunPorts = gp.Configuration.GunPortMode == Entity.GunPort.Modes.AllGunPorts;
+                    bool useAllGunPorts = gp.Configuration.GunPortMode == Entity.GunPort.Modes.All;
                     if (useAllGunPorts)
                     {
                         int emitted = -1;
@@ -1520,7 +1519,7 @@ namespace sydedor.geoGineLE
                 gunPorts[currentPort].Position = position;
                 gunPorts[currentPort].Rotation = rotation;
 
-                Vector3 nextShotDirection = realTarget - (((CurrentWeapon[trigger].AimMode == Weapon.AimModes.Ship)) ? Position : gunPorts[currentPort].Position);
+                Vector3 nextShotDirection = realTarget - (((CurrentWeapon[trigger].AimMode == Weapon.AimModes.Entity)) ? Position : gunPorts[currentPort].Position);
                 nextShotDirection.Z = 0;
                 nextShotDirection.Normalize();
 
@@ -1591,7 +1590,7 @@ namespace sydedor.geoGineLE
                 {
                     int tower = Entity.Behaviours[CurrentBehaviour].GunPorts[currentPort].Tower;
 
-                    Vector3 nextShotDirection = target - (((CurrentWeapon[trigger].AimMode == Weapon.AimModes.Ship)) ? Position : gunPorts[currentPort].Position);
+                    Vector3 nextShotDirection = target - (((CurrentWeapon[trigger].AimMode == Weapon.AimModes.Entity)) ? Position : gunPorts[currentPort].Position);
                     if (tower > 0)
                     {
                         nextShotDirection -= Entity.Behaviours[CurrentBehaviour].Towers[tower - 1].Position;
@@ -1947,7 +1946,7 @@ namespace sydedor.geoGineLE
 
             // A player with restart mode and more than one life is not destroyed. A life is spent,
             // health is refilled and a massless ship is moved to a free spot.
-            if (!IsEnemy && (gp.Configuration.PlayerDeathMode & GameConfiguration.DeathMode.Restart) != 0 && gp.Lifes > 1)
+            if (!IsEnemy && (gp.Configuration.PlayerDeathMode & GameConfiguration.PlayerDeathModes.Continuing) != 0 && gp.Lifes > 1)
             {
                 if (Entity.DeathSounds != null)
                 {
@@ -2070,11 +2069,11 @@ namespace sydedor.geoGineLE
                         {
 							switch (gp.CurrentPhase.BossMode)
 							{
-								case GamePhase.BossModes.Sync:
+								case GamePhase.BossModes.Sequence:
 									{
 										GenerateBossBonuses(gp, width, height);
 
-										// In sync mode the next boss is spawned in this boss's
+										// In sequence mode the next boss is spawned in this boss's
 										// place, but only when this one is the current boss.
 										if (gp.CurrentBoss < gp.CurrentPhase.Bosses.Count && this == gp.CurrentPhase.Bosses[gp.CurrentBoss])
 										{
@@ -2092,7 +2091,7 @@ namespace sydedor.geoGineLE
 									}
 									break;
 
-								case GamePhase.BossModes.Async:
+								case GamePhase.BossModes.Parallel:
 									{
 										GenerateBossBonuses(gp, width, height);
 
@@ -2108,7 +2107,7 @@ namespace sydedor.geoGineLE
                         {
                             switch (gp.Phases[gp.GamePhasesPassed - 1].BossMode)
                             {
-								case GamePhase.BossModes.Sync:
+								case GamePhase.BossModes.Sequence:
 									{
 										GenerateBossBonuses(gp, width, height);
 
@@ -2128,7 +2127,7 @@ namespace sydedor.geoGineLE
 									}
 									break;
 
-								case GamePhase.BossModes.Async:
+								case GamePhase.BossModes.Parallel:
 									{
 										GenerateBossBonuses(gp, width, height);
 

@@ -43,7 +43,7 @@ namespace sydedor.geoGineLE
 					}
 				}
 
-				Icons[n++] = new IconComponent(game, gameScreen, sprite, clickSprite)
+				Icons[n++] = new IconComponent(game, gameScreen, sprite, clickSprite, SpriteEffects.None)
 				{
 					Position = new Vector3(item.Position, 0),
 					LayerDepth = 0.02f
@@ -75,7 +75,7 @@ namespace sydedor.geoGineLE
 					}
 				}
 
-				Joysticks[n++] = new TouchJoystickComponent(game, gameScreen, sprite, pressedSprite, directionSprite)
+				Joysticks[n++] = new TouchJoystickComponent(game, gameScreen, sprite, pressedSprite, directionSprite, SpriteEffects.None)
 				{
 					Position = new Vector3(item.Position, 0),
 					LayerDepth = 0.02f
@@ -87,8 +87,8 @@ namespace sydedor.geoGineLE
 			foreach (GameUIControl item in gameUIStore.ProgressBars.Values)
 			{
 				ProgressBars[n++] = new ProgressBarComponent(game, gameScreen, spriteStore, item.BindingName
-					, item.Size.X, item.Type == GameUIControl.ControlType.HorProgressBar ?
-					ProgressBarComponent.ProgressBarTypes.Horizontal : ProgressBarComponent.ProgressBarTypes.Vertical)
+					, item.Size.X, item.Type == GameUIControl.ControlType.ProgressBar ?
+					ProgressBarComponent.ProgressBarTypes.Filled : ProgressBarComponent.ProgressBarTypes.Sign, SpriteEffects.None)
 				{
 					Position = new Vector3(item.Position, 0),
 					LayerDepth = 0.02f
@@ -241,7 +241,7 @@ namespace sydedor.geoGineLE
 			gameScreen.CameraPos = cameraPos;
 		}
 
-		public bool SetControlText(string controlName, string text, Color? color)
+		public bool SetControlText(string controlName, string text, Color? color = null)
 		{
 			// n walks Texts in step with Values. The first name match wins; if nothing matches, it
 			// returns false.

@@ -1436,9 +1436,9 @@ namespace sydedor.geoGineLE
 				if (phase.Bosses == null) phase.Bosses = new List<object>();
 				entityComponent.IsBoss = isBoss;
 				phase.Bosses.Add(entityComponent);
-				// In one-by-one mode, only the first boss stays in play. The others are recorded
+				// In sequence mode, only the first boss stays in play. The others are recorded
 				// in Bosses but are taken out of collisions and the update list.
-				if (phase.BossMode == GamePhase.BossModes.OneByOne && phase.Bosses.Count > 1)
+				if (phase.BossMode == GamePhase.BossModes.Sequence && phase.Bosses.Count > 1)
 				{
 					Collisions.Unregister(entityComponent);
 					EnemyComponents.Remove(entityComponent);

@@ -266,7 +266,7 @@ namespace sydedor.geoGineLE
             double time = gameTime.TotalGameTime.TotalSeconds;
             // Sin(time * 6) + 1 ranges from 0 to 2, so at full selectionFade the scale peaks at 1
             // + 2 * 0.05 = 1.1. With any other effect setting, the scale stays 1.
-            float pulsate = manager.Configuration.MenuSelectedEffect == GameConfiguration.MenuEffects.Animate ? (float)Math.Sin(time * 6) + 1 : 0;
+            float pulsate = manager.Configuration.MenuSelectedEffect == GameConfiguration.MenuEffects.Waving ? (float)Math.Sin(time * 6) + 1 : 0;
             float scale = 1 + pulsate * 0.05f * selectionFade;
             // Modify the alpha to fade text out during transitions.
             textcolor = new Color((int)textcolor.R, (int)textcolor.G, (int)textcolor.B) * screen.TransitionAlpha;

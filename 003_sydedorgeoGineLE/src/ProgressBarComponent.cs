@@ -35,7 +35,7 @@ namespace sydedor.geoGineLE
         //sprite3 is displayed if the progress is greater than number2
         //number3 is ignored
         public ProgressBarComponent(geoGineLEGame game, GameScreen gameScreen, SpriteStore spriteStore, string sprites, float size, ProgressBarTypes type, SpriteEffects spriteEffects) 
-            : base(game, gameScreen, null, spriteEffects)
+            : base(game, gameScreen, (Sprite)null, spriteEffects)
         {
             Size = size;
             Type = type;

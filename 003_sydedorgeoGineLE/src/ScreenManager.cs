@@ -290,7 +290,7 @@ namespace sydedor.geoGineLE
         /// <summary>
         /// Adds a new screen to the screen manager.
         /// </summary>
-        public void AddScreen(GameScreen screen, PlayerIndex? controllingPlayer)
+        public void AddScreen(GameScreen screen, PlayerIndex? controllingPlayer = null)
         {
             // Resets IsExiting, so a screen object that was exiting starts fresh when it is added
             // again.

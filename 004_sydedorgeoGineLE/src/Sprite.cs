@@ -24,7 +24,11 @@ namespace sydedor.geoGineLE
         public enum Effects
         {
             None,
-            Sinking
+            Sinking,
+            Translucenting,
+            Fade,
+            Direct,
+            Dissolve
         }
 
         /// <summary>
