@@ -9,7 +9,9 @@ using Microsoft.Xna.Framework.Media;
 
 using sydedor.geoGineLE;
 
+#if WINDOWS
 using System.Windows.Forms;
+#endif
 
 #endregion
 
@@ -17,7 +19,7 @@ namespace sydedor.Pirates2D {
     public class Pirates2DGame : geoGineLEGame {
 
         public Pirates2DGame()
-            : base(ContentModes.LOCALCONTENT,
+            : base(ContentModes.Default,
             1335844834531486486
                   ) {
             graphics.IsFullScreen = false;
@@ -34,14 +36,16 @@ namespace sydedor.Pirates2D {
             IsMouseVisible = true;
         }
     }
-#if WINDOWS || XBOX
+#if WINDOWS || XBOX || LINUX
     static class Program {
 
         static void Main(string[] args) {
             using (Pirates2DGame game = new Pirates2DGame()) {
+#if WINDOWS
                 Form appForm = (Form)
                 Control.FromHandle(game.Window.Handle);
                 appForm.ControlBox = false;
+#endif
 
                 game.Run();
             }
