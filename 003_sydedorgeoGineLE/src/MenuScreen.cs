@@ -158,10 +158,13 @@ namespace sydedor.geoGineLE
                 case MenuEntry.Types.EditControl:
                     if (controlPreselectedEntry == selectedEntry)
                     {
+                        // Escape cancels the capture: it is neither bound nor taken as a cancel of
+                        // the whole menu.
                         if (input.IsNewKeyPress(Keys.Escape, ControllingPlayer, out playerIndex))
                         {
                             controlPreselectedEntry = -1;
                             MenuEntries[selectedEntry].Cursor = -1;
+                            return;
                         }
 
                         Keys keyboardKey = input.NewKeyPress(ControllingPlayer, out playerIndex);
