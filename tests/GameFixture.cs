@@ -67,6 +67,21 @@ namespace Tests
             return (List<MenuEntry>)typeof(MenuScreen).GetProperty("MenuEntries", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu);
         }
 
+        /// <summary>
+        /// Holds the keys down on the gameplay screen for the given time, frame by frame.
+        /// </summary>
+        public void Hold(double seconds, params Keys[] keys)
+        {
+            InputState input = new InputState();
+            for (double t = 0; t < seconds; t += Game.TargetElapsedTime.TotalSeconds)
+            {
+                Step(0.01);
+                input.LastKeyboardStates[0] = input.CurrentKeyboardStates[0];
+                input.CurrentKeyboardStates[0] = new KeyboardState(keys);
+                Manager.GetGameplayScreen().HandleInput(input);
+            }
+        }
+
         public T Top<T>(Func<T, bool> where = null) where T : GameScreen
         {
             GameScreen[] screens = Manager.GetScreens();

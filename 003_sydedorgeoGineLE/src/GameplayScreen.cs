@@ -1789,7 +1789,7 @@ namespace sydedor.geoGineLE
 			}
 			else // self-stop
 			{
-				float shootStop = Math.Min(QMath.Abs(PlayerComponent.Velocity.X), fullSpeed);
+				float shootStop = Math.Min(QMath.Abs(PlayerComponent.Velocity.X - CurrentPhase.ScrollSpeed), fullSpeed);
 				// Horizontally the player settles toward the scroll speed rather than zero, so it
 				// keeps up with the camera.
 				KeyboardAcceleration.X = (PlayerComponent.Velocity.X >= CurrentPhase.ScrollSpeed ? -1 : 1) * shootStop;
@@ -2092,6 +2092,8 @@ namespace sydedor.geoGineLE
 			RemoveBonuses();
 			RemoveHits();
 			RemoveEnemies();
+			// Islands are static colliders: left registered, they would hit the next game's ships.
+			RemoveIslands();
 			
 			// Get rid of the old control...
 			if (GameUIComponent != null)

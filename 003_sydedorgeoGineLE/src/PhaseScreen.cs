@@ -258,6 +258,18 @@ namespace sydedor.geoGineLE
         base.Draw(gameTime);
         ScreenManager.DrawBackground(viewport, backgroundTexture, TransitionAlpha);
       }
+
+      // The text is centred on the title position, over its shadow.
+      if (textName != null)
+      {
+        SpriteFont font = ScreenManager.Font;
+        string text = Texts.T(textName);
+        Vector2 position = new Vector2(titlePosition.X - font.MeasureString(text).X * 0.5f, titlePosition.Y);
+        ScreenManager.SpriteBatch.DrawString(font, text, (position + textShadowVector) * ScreenManager.Game.PositionScale,
+          ScreenManager.Configuration.MenuShadowColor * TransitionAlpha, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
+        ScreenManager.SpriteBatch.DrawString(font, text, position * ScreenManager.Game.PositionScale,
+          ScreenManager.Configuration.MenuUnselectedColor * TransitionAlpha, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+      }
     }
   }
 }

@@ -1,0 +1,274 @@
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using sydedor.geoGineLE;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Game")]
+    public class GameplayTests
+    {
+        private readonly GameFixture f;
+        private GameplayScreen gp;
+
+        public GameplayTests(GameFixture fixture)
+        {
+            f = fixture;
+        }
+
+        /// <summary>
+        /// New game, the difficulty at the given row, the loading screen, then the first phase
+        /// screen closed by a key.
+        /// </summary>
+        private void NewGame(int difficulty = 0)
+        {
+            f.Game.CleanGameState();
+            f.ResetToMainMenu();
+            f.Press(Keys.Enter);
+            f.Step(1);
+            for (int i = 0; i < difficulty; i++)
+                f.Press(Keys.Down);
+            f.Press(Keys.Enter);
+            f.Step(2);
+            Assert.NotNull(f.Top<PhaseScreen>());
+            f.Press(Keys.Enter);
+            gp = f.Manager.GetGameplayScreen();
+
+            // The phase places its enemies, islands and bonuses at random: a test sets out its own.
+            foreach (EntityComponent enemy in gp.EnemyComponents.ToList())
+                enemy.OnlyRemove();
+            Collisions.StaticColliders.RemoveAll(c => c is IslandComponent || c is BonusComponent);
+            f.Step(1);
+            Assert.Same(gp, f.Top<GameScreen>());
+        }
+
+        /// <summary>
+        /// An enemy of the store, placed relative to the player and held still there.
+        /// </summary>
+        private EntityComponent Enemy(string name, float dx, float dy = 0)
+        {
+            EntityComponent enemy = gp.CreateEntity(name, gp.PlayerComponent.Position + new Vector3(dx, dy, 0));
+            gp.EnemyComponents.Add(enemy);
+            return enemy;
+        }
+
+        private void StepUntil(Func<bool> done, double seconds = 10, Func<string> why = null)
+        {
+            for (double t = 0; t < seconds && !done(); t += 0.1)
+                f.Step(0.1);
+            Assert.True(done(), why?.Invoke());
+        }
+
+        [Fact]
+        public void TheChosenDifficultyReachesTheGameAndBackReturnsToTheMainMenu()
+        {
+            NewGame(2);
+            Assert.Equal(2, gp.Difficulty);
+            Assert.Equal(f.Manager.Configuration.EnemyDifficulties[2].EntityMaxSpeed, gp.EnemyDifficulty.EntityMaxSpeed);
+
+            f.ResetToMainMenu();
+            f.Press(Keys.Enter);
+            f.Step(1);
+            for (int i = 0; i < 3; i++)
+                f.Press(Keys.Down);
+            f.Press(Keys.Enter);
+            f.Step(1);
+            Assert.NotNull(f.Top<MainMenuScreen>());
+            Assert.Null(f.Top<DifficultyScreen>());
+        }
+
+        [Fact]
+        public void TheCameraScrollsAndTheShipMovesByTheBoundKeys()
+        {
+            NewGame();
+            float camera = gp.CameraPos.X;
+            f.Step(1);
+            Assert.True(gp.CameraPos.X > camera + 50, $"camera {camera} -> {gp.CameraPos.X}, screens " + string.Join(",", f.Manager.GetScreens().Select(x => x.GetType().Name + ":" + x.ScreenState)) + $" phase {gp.GamePhasesPassed}");
+
+            Vector3 before = gp.PlayerComponent.Position - gp.CameraPos;
+            f.Hold(0.5, Keys.Right, Keys.Down);
+            Vector3 after = gp.PlayerComponent.Position - gp.CameraPos;
+            Assert.True(after.X > before.X + 20);
+            Assert.True(after.Y > before.Y + 20);
+
+            f.Game.ControlKeyLeft = Keys.A;
+            f.Hold(0.5, Keys.A);
+            Assert.True((gp.PlayerComponent.Position - gp.CameraPos).X < after.X - 20);
+            f.Game.ControlKeyLeft = Keys.Left;
+        }
+
+        [Fact]
+        public void AFiredShotDestroysAnEnemyAndAddsItsScoreAndMoney()
+        {
+            NewGame();
+            EntityComponent frigate = Enemy("Frigate", 200);
+            int cannon = gp.PlayerComponent.GetNumberOfMunition("Cannon");
+
+            StepUntil(() => { f.Hold(0.1, Keys.Space); return frigate.Health <= 0; }, 10, () => $"frigate {frigate.Position - gp.PlayerComponent.Position} health {frigate.Health} cannon {gp.PlayerComponent.GetNumberOfMunition("Cannon")} weapon {gp.PlayerComponent.CurrentWeapon[8]?.Name} fire {f.Game.ControlKeyFire[0]} player {gp.PlayerComponent.Position - gp.CameraPos} v {frigate.Velocity}");
+
+            Assert.True(gp.PlayerComponent.GetNumberOfMunition("Cannon") < cannon);
+            float kill = frigate.Entity.Score * gp.EnemyDifficulty.EntityScore;
+            Assert.True(gp.Score >= kill, "score " + gp.Score);
+            Assert.True(gp.Money >= frigate.Entity.Money * gp.EnemyDifficulty.EntityMoney);
+            StepUntil(() => !gp.EnemyComponents.Contains(frigate));
+        }
+
+        [Fact]
+        public void TheWeaponSwitchKeyChangesTheWeaponAndFire2FiresItsOwn()
+        {
+            NewGame();
+            gp.AddBonus("DoubleCannon", gp.PlayerComponent.Position);
+            f.Step(0.2);
+            Assert.Equal("DoubleCannon", gp.PlayerComponent.CurrentWeapon[8].Name);
+            Assert.Equal(30, gp.PlayerComponent.GetNumberOfMunition("DoubleCannon"));
+
+            f.Hold(0.1, Keys.Q);
+            Assert.Equal("Cannon", gp.PlayerComponent.CurrentWeapon[8].Name);
+
+            int mortar = gp.PlayerComponent.GetNumberOfMunition("Mortar");
+            f.Hold(0.1, Keys.LeftControl);
+            Assert.Equal(mortar - 1, gp.PlayerComponent.GetNumberOfMunition("Mortar"));
+        }
+
+        [Fact]
+        public void BonusesPickedUpChangeLivesHealthScoreAndMoney()
+        {
+            NewGame();
+            int lifes = gp.Lifes;
+            gp.PlayerComponent.Health = 40;
+            gp.AddBonus("ExtraLife", gp.PlayerComponent.Position);
+            gp.AddBonus("Treasure", gp.PlayerComponent.Position);
+            f.Step(0.2);
+            Assert.Equal(lifes + 1, gp.Lifes);
+            Assert.Equal(90, gp.PlayerComponent.Health);
+            Assert.Equal(100, gp.Score);
+            Assert.Equal(400, gp.Money);
+            Assert.Empty(gp.BonusComponents.Where(b => b.Position == gp.PlayerComponent.Position));
+        }
+
+        [Fact]
+        public void ThePhaseEndsWithItsPhaseScreenAndTheNextPhaseContinues()
+        {
+            NewGame();
+            StepUntil(() => f.Top<PhaseScreen>() != null, 20);
+            Assert.Equal(0, gp.GamePhasesPassed);
+            Assert.False(gp.IsUpdating);
+            f.Step(1);
+            Color[] picture = f.Draw();
+            Assert.Equal(new Color(0x4d, 0x56, 0x56), picture[1024 * 700 + 5]);
+
+            f.Press(Keys.Enter);
+            f.Step(1);
+            Assert.Equal(1, gp.GamePhasesPassed);
+            Assert.Same(gp.Phases[1], gp.CurrentPhase);
+            Assert.True(gp.IsUpdating);
+            Assert.Equal(2, gp.CurrentPhase.Bosses.Count);
+        }
+
+        [Fact]
+        public void BossesInSequenceComeOneByOneAndTheirEndEndsThePhase()
+        {
+            NewGame();
+            StepUntil(() => f.Top<PhaseScreen>() != null, 20);
+            f.Press(Keys.Enter);
+            f.Step(0.1);
+            var bosses = gp.CurrentPhase.Bosses.Cast<EntityComponent>().ToList();
+            Assert.Contains(bosses[0], gp.EnemyComponents);
+            Assert.DoesNotContain(bosses[1], gp.EnemyComponents);
+
+            bosses[0].Destroy();
+            Assert.Equal(1, gp.CurrentBoss);
+            Assert.Contains(bosses[1], gp.EnemyComponents);
+            Assert.Equal(bosses[0].Position, bosses[1].Position);
+            bosses[1].Destroy();
+            Assert.Equal(2, gp.CurrentBoss);
+
+            f.Step(1);
+            Assert.Null(f.Top<PhaseScreen>());
+            StepUntil(() => f.Top<PhaseScreen>() != null, 2);
+            f.Press(Keys.Enter);
+            f.Step(0.1);
+            Assert.Equal(2, gp.GamePhasesPassed);
+        }
+
+        [Fact]
+        public void BossesInParallelAreAllInPlayAndEachEndCounts()
+        {
+            NewGame();
+            gp.Phases[1].BossMode = GamePhase.BossModes.Parallel;
+            StepUntil(() => f.Top<PhaseScreen>() != null, 20);
+            f.Press(Keys.Enter);
+            f.Step(0.1);
+            var bosses = gp.CurrentPhase.Bosses.Cast<EntityComponent>().ToList();
+            Assert.All(bosses, b => Assert.Contains(b, gp.EnemyComponents));
+            bosses[1].Destroy();
+            Assert.Equal(1, gp.CurrentBoss);
+            bosses[0].Destroy();
+            Assert.Equal(2, gp.CurrentBoss);
+            gp.Phases[1].BossMode = GamePhase.BossModes.Sequence;
+        }
+
+        [Fact]
+        public void ShotsDamageThroughTheShieldAndNoHealthDestroys()
+        {
+            NewGame();
+            EntityComponent player = gp.PlayerComponent;
+            EntityComponent frigate = Enemy("Frigate", 300);
+            float energy = frigate.WeaponStore["EnemyCannon"].ShotEnergy * gp.EnemyDifficulty.WeaponShotEnergy;
+
+            StepUntil(() => player.Health < 100, 3);
+            Assert.Equal(100 - energy, player.Health);
+
+            frigate.OnlyRemove();
+            frigate = Enemy("Frigate", 300);
+            player.ShieldHealth = 100;
+            player.ShieldEfficiency = 0.5f;
+            player.ShieldTimeLimit = TimeSpan.MaxValue;
+            StepUntil(() => player.Health < 100 - energy, 3);
+            Assert.Equal(100 - energy * 1.5f, player.Health);
+            Assert.Equal(100 - (int)(energy * 0.5f), player.ShieldHealth);
+
+            frigate.Health = 1;
+            StepUntil(() => { f.Hold(0.1, Keys.Space); return !gp.EnemyComponents.Contains(frigate); });
+        }
+
+        [Fact]
+        public void ScoreAndMoneyBuyOneLifeForEachThresholdReached()
+        {
+            NewGame();
+            int lifes = gp.Lifes;
+            gp.Score = 1999;
+            Assert.Equal(lifes, gp.Lifes);
+            gp.Score = 2000;
+            Assert.Equal(lifes + 1, gp.Lifes);
+            gp.Score = 9000;
+            Assert.Equal(lifes + 2, gp.Lifes);
+            Assert.Equal(10000, gp.nextScoreToLife);
+            gp.Money = 1000;
+            Assert.Equal(lifes + 3, gp.Lifes);
+        }
+
+        [Fact]
+        public void LosingTheLastLifeShowsGameOverAndEntersTheHighScores()
+        {
+            NewGame();
+            f.Game.PlayerName = "Captain";
+            gp.Score = 5000;
+            gp.Lifes = 1;
+            gp.PlayerComponent.Destroy();
+            StepUntil(() => gp.IsGameOver, 3);
+            Assert.Equal(0, gp.Lifes);
+            Assert.Contains(f.Game.Components.OfType<TextDisplayComponent>(), t => t.Text == "Game over");
+
+            f.Step(0.5);
+            Assert.Contains(new System.Collections.Generic.KeyValuePair<string, int>("Captain", 5000), HighScoreScreen.highScore);
+            StepUntil(() => f.Top<HighScoreScreen>() != null, 5);
+            f.Step(1);
+            Assert.Null(f.Manager.GetGameplayScreen());
+            Assert.Empty(f.Game.Components.OfType<TextDisplayComponent>());
+            Assert.DoesNotContain(Collisions.StaticColliders, c => c is IslandComponent);
+        }
+    }
+}
