@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -100,6 +101,35 @@ namespace Tests
             Manager.AddScreen(new BackgroundScreen(Texts.T("MainMenuBackground")));
             Manager.AddScreen(new MainMenuScreen());
             Step(1);
+        }
+
+        /// <summary>
+        /// New game at the difficulty of the given row, the loading screen, then the first phase
+        /// screen closed by a key.
+        /// </summary>
+        public GameplayScreen NewGame(int difficulty)
+        {
+            Game.CleanGameState();
+            ResetToMainMenu();
+            Press(Keys.Enter);
+            Step(1);
+            for (int i = 0; i < difficulty; i++)
+                Press(Keys.Down);
+            Press(Keys.Enter);
+            Step(2);
+            Assert.NotNull(Top<PhaseScreen>());
+            Press(Keys.Enter);
+            GameplayScreen gp = Manager.GetGameplayScreen();
+
+            // The phase places its enemies, islands and bonuses at random, and they may have touched
+            // the ship in the frame before the phase screen: a test sets out its own.
+            foreach (EntityComponent enemy in gp.EnemyComponents.ToList())
+                enemy.OnlyRemove();
+            Collisions.StaticColliders.RemoveAll(c => c is IslandComponent || c is BonusComponent);
+            gp.PlayerComponent.Health = gp.PlayerComponent.Entity.Health;
+            Step(1);
+            Assert.Same(gp, Top<GameScreen>());
+            return gp;
         }
 
         /// <summary>

@@ -19,32 +19,6 @@ namespace Tests
         }
 
         /// <summary>
-        /// New game, the difficulty at the given row, the loading screen, then the first phase
-        /// screen closed by a key.
-        /// </summary>
-        private void NewGame(int difficulty = 0)
-        {
-            f.Game.CleanGameState();
-            f.ResetToMainMenu();
-            f.Press(Keys.Enter);
-            f.Step(1);
-            for (int i = 0; i < difficulty; i++)
-                f.Press(Keys.Down);
-            f.Press(Keys.Enter);
-            f.Step(2);
-            Assert.NotNull(f.Top<PhaseScreen>());
-            f.Press(Keys.Enter);
-            gp = f.Manager.GetGameplayScreen();
-
-            // The phase places its enemies, islands and bonuses at random: a test sets out its own.
-            foreach (EntityComponent enemy in gp.EnemyComponents.ToList())
-                enemy.OnlyRemove();
-            Collisions.StaticColliders.RemoveAll(c => c is IslandComponent || c is BonusComponent);
-            f.Step(1);
-            Assert.Same(gp, f.Top<GameScreen>());
-        }
-
-        /// <summary>
         /// An enemy of the store, placed relative to the player and held still there.
         /// </summary>
         private EntityComponent Enemy(string name, float dx, float dy = 0)
@@ -64,7 +38,7 @@ namespace Tests
         [Fact]
         public void TheChosenDifficultyReachesTheGameAndBackReturnsToTheMainMenu()
         {
-            NewGame(2);
+            gp = f.NewGame(2);
             Assert.Equal(2, gp.Difficulty);
             Assert.Equal(f.Manager.Configuration.EnemyDifficulties[2].EntityMaxSpeed, gp.EnemyDifficulty.EntityMaxSpeed);
 
@@ -82,7 +56,7 @@ namespace Tests
         [Fact]
         public void TheCameraScrollsAndTheShipMovesByTheBoundKeys()
         {
-            NewGame();
+            gp = f.NewGame(0);
             float camera = gp.CameraPos.X;
             f.Step(1);
             Assert.True(gp.CameraPos.X > camera + 50, $"camera {camera} -> {gp.CameraPos.X}, screens " + string.Join(",", f.Manager.GetScreens().Select(x => x.GetType().Name + ":" + x.ScreenState)) + $" phase {gp.GamePhasesPassed}");
@@ -102,7 +76,7 @@ namespace Tests
         [Fact]
         public void AFiredShotDestroysAnEnemyAndAddsItsScoreAndMoney()
         {
-            NewGame();
+            gp = f.NewGame(0);
             EntityComponent frigate = Enemy("Frigate", 200);
             int cannon = gp.PlayerComponent.GetNumberOfMunition("Cannon");
 
@@ -118,7 +92,7 @@ namespace Tests
         [Fact]
         public void TheWeaponSwitchKeyChangesTheWeaponAndFire2FiresItsOwn()
         {
-            NewGame();
+            gp = f.NewGame(0);
             gp.AddBonus("DoubleCannon", gp.PlayerComponent.Position);
             f.Step(0.2);
             Assert.Equal("DoubleCannon", gp.PlayerComponent.CurrentWeapon[8].Name);
@@ -135,7 +109,7 @@ namespace Tests
         [Fact]
         public void BonusesPickedUpChangeLivesHealthScoreAndMoney()
         {
-            NewGame();
+            gp = f.NewGame(0);
             int lifes = gp.Lifes;
             gp.PlayerComponent.Health = 40;
             gp.AddBonus("ExtraLife", gp.PlayerComponent.Position);
@@ -151,7 +125,7 @@ namespace Tests
         [Fact]
         public void ThePhaseEndsWithItsPhaseScreenAndTheNextPhaseContinues()
         {
-            NewGame();
+            gp = f.NewGame(0);
             StepUntil(() => f.Top<PhaseScreen>() != null, 20);
             Assert.Equal(0, gp.GamePhasesPassed);
             Assert.False(gp.IsUpdating);
@@ -170,7 +144,7 @@ namespace Tests
         [Fact]
         public void BossesInSequenceComeOneByOneAndTheirEndEndsThePhase()
         {
-            NewGame();
+            gp = f.NewGame(0);
             StepUntil(() => f.Top<PhaseScreen>() != null, 20);
             f.Press(Keys.Enter);
             f.Step(0.1);
@@ -196,7 +170,7 @@ namespace Tests
         [Fact]
         public void BossesInParallelAreAllInPlayAndEachEndCounts()
         {
-            NewGame();
+            gp = f.NewGame(0);
             gp.Phases[1].BossMode = GamePhase.BossModes.Parallel;
             StepUntil(() => f.Top<PhaseScreen>() != null, 20);
             f.Press(Keys.Enter);
@@ -213,7 +187,7 @@ namespace Tests
         [Fact]
         public void ShotsDamageThroughTheShieldAndNoHealthDestroys()
         {
-            NewGame();
+            gp = f.NewGame(0);
             EntityComponent player = gp.PlayerComponent;
             EntityComponent frigate = Enemy("Frigate", 300);
             float energy = frigate.WeaponStore["EnemyCannon"].ShotEnergy * gp.EnemyDifficulty.WeaponShotEnergy;
@@ -237,7 +211,7 @@ namespace Tests
         [Fact]
         public void ScoreAndMoneyBuyOneLifeForEachThresholdReached()
         {
-            NewGame();
+            gp = f.NewGame(0);
             int lifes = gp.Lifes;
             gp.Score = 1999;
             Assert.Equal(lifes, gp.Lifes);
@@ -253,7 +227,7 @@ namespace Tests
         [Fact]
         public void LosingTheLastLifeShowsGameOverAndEntersTheHighScores()
         {
-            NewGame();
+            gp = f.NewGame(0);
             f.Game.PlayerName = "Captain";
             gp.Score = 5000;
             gp.Lifes = 1;

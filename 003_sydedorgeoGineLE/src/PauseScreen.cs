@@ -115,6 +115,7 @@ namespace sydedor.geoGineLE
 			// Sounds stop and the game state is saved before every screen exits and the main menu
 			// is rebuilt.
 			AudioManager.StopSounds(true);
+			this.ScreenManager.Game.UpdateGameState();
 			this.ScreenManager.Game.SaveGameState();
 			foreach (GameScreen gameScreen in ScreenManager.GetScreens())
 			{

@@ -531,7 +531,7 @@ namespace sydedor.geoGineLE
         private void DeleteState(IsolatedStorageFile storage)
         {
             // get the list of files
-            string[] files = storage.GetFileNames(directoryName + "\\*");
+            string[] files = storage.GetFileNames(Path.Combine(directoryName, "*"));
             // Deletes only the files directly in the directory; the directory itself remains.
             foreach (string file in files)
             {
