@@ -64,7 +64,7 @@ namespace Tests
             Vector3 before = gp.PlayerComponent.Position - gp.CameraPos;
             f.Hold(0.5, Keys.Right, Keys.Down);
             Vector3 after = gp.PlayerComponent.Position - gp.CameraPos;
-            Assert.True(after.X > before.X + 20);
+            Assert.True(after.X > before.X + 20, $"{before} -> {after} v {gp.PlayerComponent.Velocity} h {gp.PlayerComponent.Health} lifes {gp.Lifes}");
             Assert.True(after.Y > before.Y + 20);
 
             f.Game.ControlKeyLeft = Keys.A;
@@ -142,7 +142,7 @@ namespace Tests
         }
 
         [Fact]
-        public void BossesInSequenceComeOneByOneAndTheirEndEndsThePhase()
+        public void BossesInSequenceComeOneByOneTheirEndEndsThePhaseAndTheLastPhaseEndsWithTheOutro()
         {
             gp = f.NewGame(0);
             StepUntil(() => f.Top<PhaseScreen>() != null, 20);
@@ -165,6 +165,16 @@ namespace Tests
             f.Press(Keys.Enter);
             f.Step(0.1);
             Assert.Equal(2, gp.GamePhasesPassed);
+            Assert.True(gp.CameraPos.X >= gp.Phases[0].Length + gp.Phases[1].Length, "the second level starts after the first");
+
+            gp.Score = HighScoreScreen.highScore[0].Value + 1;
+            StepUntil(() => f.Top<PhaseScreen>() != null, 30);
+            Assert.True(gp.IsGameOver);
+            f.Step(1);
+            Assert.Equal(new Color(0x7e, 0x51, 0x09), f.Draw()[1024 * 700 + 5]);
+            f.Press(Keys.Enter);
+            f.Step(1);
+            Assert.NotNull(f.Top<HighScoreScreen>());
         }
 
         [Fact]
@@ -229,7 +239,8 @@ namespace Tests
         {
             gp = f.NewGame(0);
             f.Game.PlayerName = "Captain";
-            gp.Score = 5000;
+            int score = HighScoreScreen.highScore[0].Value + 1;
+            gp.Score = score;
             gp.Lifes = 1;
             gp.PlayerComponent.Destroy();
             StepUntil(() => gp.IsGameOver, 3);
@@ -237,7 +248,7 @@ namespace Tests
             Assert.Contains(f.Game.Components.OfType<TextDisplayComponent>(), t => t.Text == "Game over");
 
             f.Step(0.5);
-            Assert.Contains(new System.Collections.Generic.KeyValuePair<string, int>("Captain", 5000), HighScoreScreen.highScore);
+            Assert.Contains(new System.Collections.Generic.KeyValuePair<string, int>("Captain", score), HighScoreScreen.highScore);
             StepUntil(() => f.Top<HighScoreScreen>() != null, 5);
             f.Step(1);
             Assert.Null(f.Manager.GetGameplayScreen());

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
 using sydedor.geoGineLE;
 using Xunit;
@@ -30,10 +31,14 @@ namespace Tests
             TextDisplayComponent text = new TextDisplayComponent(f.Game, f.Manager.Font) { Text = "", Enabled = true, Visible = false };
             f.Game.Components.Add(text);
 
+            var sea = AudioManager.Instance["Sea"].SoundInstance;
+            Assert.Equal(SoundState.Playing, sea.State);
+
             f.Press(Keys.Escape);
             f.Step(1);
             Assert.NotNull(f.Top<PauseScreen>());
             Assert.False(gp.IsUpdating);
+            Assert.Equal(SoundState.Paused, sea.State);
             Assert.False(text.Enabled);
             float camera = gp.CameraPos.X;
             f.Step(1);
@@ -44,6 +49,7 @@ namespace Tests
             Assert.Null(f.Top<PauseScreen>());
             Assert.Same(gp, f.Top<GameScreen>());
             Assert.True(gp.IsUpdating);
+            Assert.Equal(SoundState.Playing, sea.State);
             Assert.True(text.Enabled);
             Assert.False(text.Visible);
             f.Step(1);

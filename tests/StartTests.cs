@@ -2,6 +2,7 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using sydedor.geoGineLE;
@@ -97,6 +98,20 @@ namespace Tests
             Assert.Equal(Keys.A, game.ControlKeyLeft);
             Assert.Equal(Keys.D, game.ControlKeyRight);
             Assert.Equal("Bob", game.PlayerName);
+        }
+
+        [Fact]
+        public void ContentIsCachedByNameAndReadAgainOnceDisposed()
+        {
+            var content = f.Game.Content;
+            Texture2D first = content.Load<Texture2D>("textures/ui/black");
+            Assert.Same(first, content.Load<Texture2D>("textures/ui/black"));
+
+            first.Dispose();
+            Texture2D again = content.Load<Texture2D>("textures/ui/black");
+            Assert.NotSame(first, again);
+            Assert.False(again.IsDisposed);
+            Assert.Equal(4, again.Width);
         }
     }
 }
