@@ -119,7 +119,7 @@ namespace Tests
             Assert.Equal(90, gp.PlayerComponent.Health);
             Assert.Equal(100, gp.Score);
             Assert.Equal(400, gp.Money);
-            Assert.Empty(gp.BonusComponents.Where(b => b.Position == gp.PlayerComponent.Position));
+            Assert.DoesNotContain(gp.BonusComponents, b => b.Position == gp.PlayerComponent.Position);
         }
 
         [Fact]
