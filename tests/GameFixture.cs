@@ -54,6 +54,16 @@ namespace Tests
         }
 
         /// <summary>
+        /// Runs the screen manager until the condition holds, for the given time at most.
+        /// </summary>
+        public void StepUntil(Func<bool> done, double seconds = 10, Func<string> why = null)
+        {
+            for (double t = 0; t < seconds && !done(); t += 0.1)
+                Step(0.1);
+            Assert.True(done(), why?.Invoke());
+        }
+
+        /// <summary>
         /// Hands one key press to the topmost screen that takes input, as ScreenManager.Update does.
         /// </summary>
         public void Press(params Keys[] keys)

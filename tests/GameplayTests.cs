@@ -28,13 +28,6 @@ namespace Tests
             return enemy;
         }
 
-        private void StepUntil(Func<bool> done, double seconds = 10, Func<string> why = null)
-        {
-            for (double t = 0; t < seconds && !done(); t += 0.1)
-                f.Step(0.1);
-            Assert.True(done(), why?.Invoke());
-        }
-
         [Fact]
         public void TheChosenDifficultyReachesTheGameAndBackReturnsToTheMainMenu()
         {
@@ -80,13 +73,13 @@ namespace Tests
             EntityComponent frigate = Enemy("Frigate", 200);
             int cannon = gp.PlayerComponent.GetNumberOfMunition("Cannon");
 
-            StepUntil(() => { f.Hold(0.1, Keys.Space); return frigate.Health <= 0; }, 10, () => $"frigate {frigate.Position - gp.PlayerComponent.Position} health {frigate.Health} cannon {gp.PlayerComponent.GetNumberOfMunition("Cannon")} weapon {gp.PlayerComponent.CurrentWeapon[8]?.Name} fire {f.Game.ControlKeyFire[0]} player {gp.PlayerComponent.Position - gp.CameraPos} v {frigate.Velocity}");
+            f.StepUntil(() => { f.Hold(0.1, Keys.Space); return frigate.Health <= 0; }, 10, () => $"frigate {frigate.Position - gp.PlayerComponent.Position} health {frigate.Health} cannon {gp.PlayerComponent.GetNumberOfMunition("Cannon")} weapon {gp.PlayerComponent.CurrentWeapon[8]?.Name} fire {f.Game.ControlKeyFire[0]} player {gp.PlayerComponent.Position - gp.CameraPos} v {frigate.Velocity}");
 
             Assert.True(gp.PlayerComponent.GetNumberOfMunition("Cannon") < cannon);
             float kill = frigate.Entity.Score * gp.EnemyDifficulty.EntityScore;
             Assert.True(gp.Score >= kill, "score " + gp.Score);
             Assert.True(gp.Money >= frigate.Entity.Money * gp.EnemyDifficulty.EntityMoney);
-            StepUntil(() => !gp.EnemyComponents.Contains(frigate));
+            f.StepUntil(() => !gp.EnemyComponents.Contains(frigate));
         }
 
         [Fact]
@@ -126,7 +119,7 @@ namespace Tests
         public void ThePhaseEndsWithItsPhaseScreenAndTheNextPhaseContinues()
         {
             gp = f.NewGame(0);
-            StepUntil(() => f.Top<PhaseScreen>() != null, 20);
+            f.StepUntil(() => f.Top<PhaseScreen>() != null, 20);
             Assert.Equal(0, gp.GamePhasesPassed);
             Assert.False(gp.IsUpdating);
             f.Step(1);
@@ -145,7 +138,7 @@ namespace Tests
         public void BossesInSequenceComeOneByOneTheirEndEndsThePhaseAndTheLastPhaseEndsWithTheOutro()
         {
             gp = f.NewGame(0);
-            StepUntil(() => f.Top<PhaseScreen>() != null, 20);
+            f.StepUntil(() => f.Top<PhaseScreen>() != null, 20);
             f.Press(Keys.Enter);
             f.Step(0.1);
             var bosses = gp.CurrentPhase.Bosses.Cast<EntityComponent>().ToList();
@@ -161,14 +154,14 @@ namespace Tests
 
             f.Step(1);
             Assert.Null(f.Top<PhaseScreen>());
-            StepUntil(() => f.Top<PhaseScreen>() != null, 2);
+            f.StepUntil(() => f.Top<PhaseScreen>() != null, 2);
             f.Press(Keys.Enter);
             f.Step(0.1);
             Assert.Equal(2, gp.GamePhasesPassed);
             Assert.True(gp.CameraPos.X >= gp.Phases[0].Length + gp.Phases[1].Length, "the second level starts after the first");
 
             gp.Score = HighScoreScreen.highScore[0].Value + 1;
-            StepUntil(() => f.Top<PhaseScreen>() != null, 30);
+            f.StepUntil(() => f.Top<PhaseScreen>() != null, 30);
             Assert.True(gp.IsGameOver);
             f.Step(1);
             Assert.Equal(new Color(0x7e, 0x51, 0x09), f.Draw()[1024 * 700 + 5]);
@@ -182,7 +175,7 @@ namespace Tests
         {
             gp = f.NewGame(0);
             gp.Phases[1].BossMode = GamePhase.BossModes.Parallel;
-            StepUntil(() => f.Top<PhaseScreen>() != null, 20);
+            f.StepUntil(() => f.Top<PhaseScreen>() != null, 20);
             f.Press(Keys.Enter);
             f.Step(0.1);
             var bosses = gp.CurrentPhase.Bosses.Cast<EntityComponent>().ToList();
@@ -202,7 +195,7 @@ namespace Tests
             EntityComponent frigate = Enemy("Frigate", 300);
             float energy = frigate.WeaponStore["EnemyCannon"].ShotEnergy * gp.EnemyDifficulty.WeaponShotEnergy;
 
-            StepUntil(() => player.Health < 100, 3);
+            f.StepUntil(() => player.Health < 100, 3);
             Assert.Equal(100 - energy, player.Health);
 
             frigate.OnlyRemove();
@@ -210,12 +203,12 @@ namespace Tests
             player.ShieldHealth = 100;
             player.ShieldEfficiency = 0.5f;
             player.ShieldTimeLimit = TimeSpan.MaxValue;
-            StepUntil(() => player.Health < 100 - energy, 3);
+            f.StepUntil(() => player.Health < 100 - energy, 3);
             Assert.Equal(100 - energy * 1.5f, player.Health);
             Assert.Equal(100 - (int)(energy * 0.5f), player.ShieldHealth);
 
             frigate.Health = 1;
-            StepUntil(() => { f.Hold(0.1, Keys.Space); return !gp.EnemyComponents.Contains(frigate); });
+            f.StepUntil(() => { f.Hold(0.1, Keys.Space); return !gp.EnemyComponents.Contains(frigate); });
         }
 
         [Fact]
@@ -243,13 +236,13 @@ namespace Tests
             gp.Score = score;
             gp.Lifes = 1;
             gp.PlayerComponent.Destroy();
-            StepUntil(() => gp.IsGameOver, 3);
+            f.StepUntil(() => gp.IsGameOver, 3);
             Assert.Equal(0, gp.Lifes);
             Assert.Contains(f.Game.Components.OfType<TextDisplayComponent>(), t => t.Text == "Game over");
 
             f.Step(0.5);
             Assert.Contains(new System.Collections.Generic.KeyValuePair<string, int>("Captain", score), HighScoreScreen.highScore);
-            StepUntil(() => f.Top<HighScoreScreen>() != null, 5);
+            f.StepUntil(() => f.Top<HighScoreScreen>() != null, 5);
             f.Step(1);
             Assert.Null(f.Manager.GetGameplayScreen());
             Assert.Empty(f.Game.Components.OfType<TextDisplayComponent>());

@@ -79,8 +79,7 @@ namespace Tests
         public void ExitToTheMenuSavesAGameThatResumeGameRestores()
         {
             GameplayScreen gp = f.NewGame(1);
-            for (int i = 0; i < 30 && f.Top<PhaseScreen>() == null; i++)
-                f.Step(1);
+            f.StepUntil(() => f.Top<PhaseScreen>() != null, 30);
             f.Press(Keys.Enter);
             f.Step(1);
             Assert.Equal(1, gp.GamePhasesPassed);
