@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using sydedor.geoGineLE;
+using sydedor.Pirates2D;
 using Xunit;
 
 namespace Tests
@@ -112,6 +113,28 @@ namespace Tests
             Assert.NotSame(first, again);
             Assert.False(again.IsDisposed);
             Assert.Equal(4, again.Width);
+        }
+    }
+
+    /// <summary>
+    /// A start of its own, outside the shared game's collection, so only one game lives at a time.
+    /// </summary>
+    public class RestartTests
+    {
+        [Fact]
+        public void AKeySavedInTheOptionsOutlastsTheConfigurationDefaultsAtTheNextStart()
+        {
+            using (var store = geoGineLEGame.GetUserStore())
+                store.Remove();
+            using (var game = new Pirates2DGame())
+            {
+                game.ControlKeyLeft = Keys.A;
+                game.SaveOptions();
+                game.ControlKeyLeft = Keys.None;
+                game.RunOneFrame();
+                Assert.Equal(Keys.A, game.ControlKeyLeft);
+                Assert.Equal(Keys.Right, game.ControlKeyRight);
+            }
         }
     }
 }

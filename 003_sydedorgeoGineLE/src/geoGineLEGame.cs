@@ -142,8 +142,9 @@ namespace sydedor.geoGineLE
 
     /// <summary>
     /// The device passed to the constructor takes precedence. Otherwise the one created by the
-    /// GraphicsDeviceManager is used. Options are loaded before base.Initialize, so the audio
-    /// volumes are set before any content loads.
+    /// GraphicsDeviceManager is used. Options are loaded after base.Initialize, whose LoadContent
+    /// sets the configuration's keyboard defaults, so the saved bindings replace them. The audio
+    /// volumes are still set before the menu music starts.
     /// </summary>
     protected override void Initialize()
     {
@@ -153,9 +154,10 @@ namespace sydedor.geoGineLE
       }
 
       AudioManager.Initialize(this);
-      LoadOptions();
 
       base.Initialize();
+
+      LoadOptions();
 
       AudioManager.PlayMusic("menumusic");
 
