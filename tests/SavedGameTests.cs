@@ -83,12 +83,11 @@ namespace Tests
             f.Press(Keys.Enter);
             f.Step(1);
             Assert.Equal(1, gp.GamePhasesPassed);
+            EntryBonusTaken(gp);
             gp.Score = 1234;
             gp.Money = 567;
             gp.Lifes = 2;
             gp.PlayerComponent.Health = 61;
-            gp.AddBonus("DoubleCannon", gp.PlayerComponent.Position);
-            f.Step(0.2);
             int activeWeapons = gp.PlayerComponent.ActiveWeapons;
             int[] gunPortWeapons = (int[])gp.PlayerComponent.GunPortWeapons.Clone();
 
@@ -118,6 +117,20 @@ namespace Tests
             Assert.Equal(61, resumed.PlayerComponent.Health);
             Assert.Equal(activeWeapons, resumed.PlayerComponent.ActiveWeapons);
             Assert.Equal(gunPortWeapons, resumed.PlayerComponent.GunPortWeapons);
+
+            f.Press(Keys.Enter);
+            f.Step(0.2);
+            EntryBonusTaken(resumed);
+        }
+
+        /// <summary>
+        /// The second phase's entry bonus, DoubleCannon, is in the ship's hands and not in play.
+        /// </summary>
+        private static void EntryBonusTaken(GameplayScreen gp)
+        {
+            Assert.Equal(30, gp.PlayerComponent.GetNumberOfMunition("DoubleCannon"));
+            Assert.Equal("DoubleCannon", gp.PlayerComponent.CurrentWeapon[8].Name);
+            Assert.DoesNotContain(Collisions.StaticColliders, c => c is BonusComponent bonus && bonus.Sprite == null);
         }
 
         [Fact]

@@ -2500,12 +2500,15 @@ namespace sydedor.geoGineLE
 						AudioManager.PlayMusic(CurrentPhase.Music);
 					}
 					
-					if (CurrentPhase.EntryBonusName != null)
+					// The entry bonus has no position or sprite and goes straight to the player.
+					// A game started or loaded into a phase builds it before the player exists;
+					// the phase's intro screen then enters the phase again and gives it. Taken, it
+					// is no collider any more.
+					if (CurrentPhase.EntryBonusName != null && PlayerComponent != null)
 					{
-						// The entry bonus has no position or sprite and goes straight to the
-						// player. PlayerComponent must exist by this point.
 						BonusComponent bonus = CreateBonus(CurrentPhase.EntryBonusName, null);
 						bonus.Take(ScreenManager.Game, this, spriteStore, PlayerComponent);
+						Collisions.UnregisterStatic(bonus);
 					}
 				}
 				
