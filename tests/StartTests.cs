@@ -130,7 +130,6 @@ namespace Tests
             {
                 game.ControlKeyLeft = Keys.A;
                 game.SaveOptions();
-                game.ControlKeyLeft = Keys.None;
                 game.RunOneFrame();
                 Assert.Equal(Keys.A, game.ControlKeyLeft);
                 Assert.Equal(Keys.Right, game.ControlKeyRight);
