@@ -29,9 +29,9 @@ namespace Tests
             Sample sample = new Sample { Name = "ship", Value = 42 };
             string xml = Path.Combine(dir, "x", "s.xml"), bin = Path.Combine(dir, "b", "s.bin"), soap = Path.Combine(dir, "s", "s.soap");
 
-            Serialization.SaveXml(sample, xml, true);
-            Serialization.SaveBinary(sample, bin, true);
-            Serialization.SaveSoap(sample, soap, true);
+            Assert.True(Serialization.SaveXml(sample, xml, true));
+            Assert.True(Serialization.SaveBinary(sample, bin, true));
+            Assert.True(Serialization.SaveSoap(sample, soap, true));
 
             foreach (object loaded in new[] {
                 Serialization.LoadXml<Sample>(xml),
@@ -56,6 +56,23 @@ namespace Tests
                 Assert.Null(Serialization.LoadBinary(file, "Tests", "Tests"));
                 Assert.Null(Serialization.LoadSoap(file));
             }
+        }
+
+        [Fact]
+        public void SavesIntoAMissingFolderReportFailure()
+        {
+            Sample sample = new Sample { Name = "ship", Value = 42 };
+            Assert.False(Serialization.SaveXml(sample, Path.Combine(dir, "none", "s.xml"), false));
+            Assert.False(Serialization.SaveBinary(sample, Path.Combine(dir, "none", "s.bin"), false));
+            Assert.False(Serialization.SaveSoap(sample, Path.Combine(dir, "none", "s.soap"), false));
+        }
+
+        [Fact]
+        public void BinaryLoadResolvesOnlyTheDestinationAssemblysTypes()
+        {
+            string bin = Path.Combine(dir, "s.bin");
+            Serialization.SaveBinary(new Sample { Name = "ship", Value = 42 }, bin, true);
+            Assert.Null(Serialization.LoadBinary(bin, "NoSuchAssembly", typeof(Serialization).Assembly.FullName));
         }
 
         [Fact]
@@ -86,6 +103,7 @@ namespace Tests
             Assert.Equal("Enter", Input.FindKey(Keys.Enter).Name);
             Assert.Equal("OemMinus", Input.FindKey(Keys.OemMinus).Name);
             Assert.Equal('!', Input.FindKey("1").AsciiHi);
+            Assert.Equal('\\', Input.FindKey(Keys.OemPipe).AsciiLo);
         }
 
         [Fact]

@@ -122,7 +122,7 @@ namespace welmeLor
 		    new ControlSubdeviceDesc("Apostrophe",      Keys.OemQuotes,     '\'', '"'),
 		    new ControlSubdeviceDesc("Grave",           Keys.OemTilde,    '`', '~'),
 		    new ControlSubdeviceDesc("LShift",          Keys.LeftShift),
-		    new ControlSubdeviceDesc("Backslash",       Keys.OemBackslash,   '\\', '|'),
+		    new ControlSubdeviceDesc("Backslash",       Keys.OemPipe,        '\\', '|'),
 
 		    new ControlSubdeviceDesc("Z",               Keys.Z,         'z', 'Z'),
 		    new ControlSubdeviceDesc("X",               Keys.X,         'x', 'X'),

@@ -22,7 +22,7 @@ namespace welmeLor {
             return rval;
         }
 
-        public static void SaveXml<T>(T obj, string fileName, bool createDir) {
+        public static bool SaveXml<T>(T obj, string fileName, bool createDir) {
             try {
                 string dir = Path.GetDirectoryName(fileName);
                 if (createDir && !string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) {
@@ -33,7 +33,9 @@ namespace welmeLor {
                     XmlWriter outputStream = new XmlTextWriter(fs, System.Text.Encoding.UTF8);
                     serializer.Serialize(outputStream, obj);
                 }
+                return true;
             } catch (Exception ex) {
+                return false;
             }
         }
 
@@ -42,6 +44,8 @@ namespace welmeLor {
 
         /// <summary>
         /// Redirects types from the source assembly to the destination assembly during deserialization.
+        /// Only the destination assembly's types, primitives, strings, and arrays and generic
+        /// collections of them are resolved; any other type named in the file stops the load.
         /// </summary>
         private sealed class AllowAllAssemblyVersionsDeserializationBinder : SerializationBinder {
             public override Type BindToType(string assemblyName, string typeName) {
@@ -53,7 +57,25 @@ namespace welmeLor {
 
                 returntype = Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
 
+                if (returntype == null || !IsAllowedType(returntype)) {
+                    throw new SerializationException("Type " + typeName + " is not allowed in " + DestAssemblyFull);
+                }
                 return returntype;
+            }
+
+            private static bool IsAllowedType(Type type) {
+                if (type.IsArray) {
+                    return IsAllowedType(type.GetElementType());
+                }
+                if (type.IsGenericType && type.Namespace == "System.Collections.Generic") {
+                    foreach (Type argument in type.GetGenericArguments()) {
+                        if (!IsAllowedType(argument)) {
+                            return false;
+                        }
+                    }
+                    return true;
+                }
+                return type.IsPrimitive || type == typeof(string) || type.Assembly.FullName == DestAssemblyFull;
             }
         }
 
@@ -74,7 +96,7 @@ namespace welmeLor {
             return rval;
         }
 
-        public static void SaveBinary(object obj, string fileName, bool createDir) {
+        public static bool SaveBinary(object obj, string fileName, bool createDir) {
             try {
                 string dir = Path.GetDirectoryName(fileName);
                 if (createDir && !string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) {
@@ -85,7 +107,9 @@ namespace welmeLor {
                     serializer.AssemblyFormat = FormatterAssemblyStyle.Simple;
                     serializer.Serialize(stream, obj);
                 }
+                return true;
             } catch (Exception ex) {
+                return false;
             }
         }
 
@@ -107,7 +131,7 @@ namespace welmeLor {
             return rval;
         }
 
-        public static void SaveSoap(object obj, string fileName, bool createDir) {
+        public static bool SaveSoap(object obj, string fileName, bool createDir) {
             try {
                 string dir = Path.GetDirectoryName(fileName);
                 if (createDir && !string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) {
@@ -117,7 +141,9 @@ namespace welmeLor {
                     SoapFormatter serializer = new SoapFormatter();
                     serializer.Serialize(stream, obj);
                 }
+                return true;
             } catch (Exception ex) {
+                return false;
             }
         }
     }
