@@ -91,6 +91,10 @@ namespace Tests
             TextFile.WriteFile(new[] { "x" }, file);
             Assert.True(FileUtils.CheckCaseSensitiveFilePath(file));
             Assert.False(FileUtils.CheckCaseSensitiveFilePath(Path.Combine(dir, "case.txt")));
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try { Assert.False(FileUtils.CheckCaseSensitiveFilePath("ase.txt")); }
+            finally { Environment.CurrentDirectory = cwd; }
         }
 
         [Fact]

@@ -9,11 +9,11 @@ namespace welmeLor {
             bool rval = false;
             try {
 
-                string  compareFilePath = partialPath.Replace('/', Path.DirectorySeparatorChar);
+                string  compareFilePath = Path.GetFullPath(partialPath.Replace('/', Path.DirectorySeparatorChar));
                 DirectoryInfo dirInfo   = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(partialPath)));
                 
                 foreach (FileInfo fileInfo in dirInfo.EnumerateFiles()) {
-                    if (fileInfo.FullName.Contains(compareFilePath)) {
+                    if (fileInfo.FullName == compareFilePath) {
                         rval = true;
                         break;
                     }
