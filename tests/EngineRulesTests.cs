@@ -15,10 +15,11 @@ namespace Tests
         public BoundingBox Bounds { get; set; }
         public bool Visible = true;
         public List<Collisions.ICollider> Hits = new List<Collisions.ICollider>();
+        public System.Action<Collisions.ICollider> OnHit;
         public Probe(float x) { Bounds = new BoundingBox(new Vector3(x, 0, 0), new Vector3(x + 10, 10, 10)); }
         public bool IsCollision(Collisions.ICollider second) { return Bounds.Intersects(second.Bounds); }
         public bool IsCollisionVisible() { return Visible; }
-        public void HandleCollision(Collisions.ICollider second) { Hits.Add(second); }
+        public void HandleCollision(Collisions.ICollider second) { Hits.Add(second); OnHit?.Invoke(second); }
     }
 
     /// <summary>
@@ -64,6 +65,25 @@ namespace Tests
             Assert.Empty(hidden.Hits);
             Assert.Empty(s1.Hits);
             Assert.Empty(s2.Hits);
+        }
+
+        [Fact]
+        public void AColliderRegisteredByAHandlerLeavesEachPairHandledOnce()
+        {
+            Probe a = new Probe(0), b = new Probe(5), s = new Probe(3);
+            a.OnHit = second =>
+            {
+                if (a.Hits.Count > 4) return;
+                if (second == b) Collisions.Register(new Probe(1000));
+                else Collisions.RegisterStatic(new Probe(1000));
+            };
+            Collisions.Register(a);
+            Collisions.Register(b);
+            Collisions.RegisterStatic(s);
+
+            Collisions.Solve();
+
+            Assert.Equal(new Collisions.ICollider[] { b, s }, a.Hits);
         }
 
         [Fact]
@@ -121,6 +141,23 @@ namespace Tests
             HighScoreScreen.LoadHighscores();
             Assert.Equal(saved, HighScoreScreen.highScore);
             Assert.True(HighScoreScreen.HighscoreLoaded);
+        }
+
+        [Fact]
+        public void ADamagedScoreFileKeepsThePairsBeforeTheDamageAndTheTableOpens()
+        {
+            using (var store = geoGineLEGame.GetUserStore())
+            using (var writer = new System.IO.StreamWriter(store.CreateFile("highscores.txt")))
+                writer.Write("Ann\n99999\nBob\nlots\n");
+            typeof(HighScoreScreen).GetProperty("HighscoreLoaded").SetValue(null, false);
+
+            HighScoreScreen.LoadHighscores();
+
+            Assert.True(HighScoreScreen.HighscoreLoaded);
+            Assert.Equal(new KeyValuePair<string, int>("Ann", 99999), HighScoreScreen.highScore[0]);
+            Assert.DoesNotContain(HighScoreScreen.highScore, p => p.Key == "Bob");
+            new HighScoreScreen();
+            HighScoreScreen.SaveHighscore();
         }
     }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Input.Touch;
 using sydedor.geoGineLE;
 using Xunit;
 
@@ -83,6 +85,31 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEnemyThatDropsABonusStillExplodes()
+        {
+            gp = f.NewGame(0);
+            EntityComponent frigate = Enemy("Frigate", 40);
+            int treasure = Array.FindIndex(gp.CurrentPhase.Bonuses, b => b.BonusName == "Treasure");
+            float probability = gp.CurrentPhase.Bonuses[treasure].DeathProbability;
+            int bonuses = gp.BonusComponents.Count;
+            gp.CurrentPhase.Bonuses[treasure].DeathProbability = 1;
+            frigate.Entity.ExplosionRange = 200;
+            frigate.Entity.ExplosionEnergy = 40;
+            try
+            {
+                frigate.Destroy();
+            }
+            finally
+            {
+                gp.CurrentPhase.Bonuses[treasure].DeathProbability = probability;
+                frigate.Entity.ExplosionRange = 0;
+                frigate.Entity.ExplosionEnergy = 0;
+            }
+            Assert.Equal(bonuses + 1, gp.BonusComponents.Count);
+            Assert.True(gp.PlayerComponent.Health < gp.PlayerComponent.Entity.Health, "health " + gp.PlayerComponent.Health);
+        }
+
+        [Fact]
         public void TheWeaponSwitchKeyChangesTheWeaponAndFire2FiresItsOwn()
         {
             gp = f.NewGame(0);
@@ -97,6 +124,19 @@ namespace Tests
             int mortar = gp.PlayerComponent.GetNumberOfMunition("Mortar");
             f.Hold(0.1, Keys.LeftControl);
             Assert.Equal(mortar - 1, gp.PlayerComponent.GetNumberOfMunition("Mortar"));
+
+            // The musket's aim cursor stays set without taking a texture reference each frame.
+            var cursor = (SpriteComponent)typeof(GameplayScreen).GetField("UIAimCursor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gp);
+            Sprite aim = cursor.Sprite;
+            int references = (int)aim.SpriteSheet.Tag;
+            f.Step(0.5);
+            Assert.Same(aim, cursor.Sprite);
+            Assert.Equal(references, (int)aim.SpriteSheet.Tag);
+
+            // Another ship's entity brings its own weapons' munition.
+            EntityComponent frigate = Enemy("Frigate", 600);
+            gp.PlayerComponent.Entity = frigate.Entity;
+            Assert.Equal(frigate.Entity.NumMunition.Length, gp.PlayerComponent.Munition.Length);
         }
 
         [Fact]
@@ -113,6 +153,50 @@ namespace Tests
             Assert.Equal(100, gp.Score);
             Assert.Equal(400, gp.Money);
             Assert.DoesNotContain(gp.BonusComponents, b => b.Position == gp.PlayerComponent.Position);
+
+            // A phase's bonuses are spread among themselves, leaving those already in play.
+            var earlier = gp.BonusComponents.Select(b => b.Position).ToList();
+            var createBonuses = typeof(GameplayScreen).GetMethod("CreateBonuses", BindingFlags.NonPublic | BindingFlags.Instance);
+            for (int i = 0; i < 3; i++)
+                createBonuses.Invoke(gp, null);
+            Assert.Equal(earlier, gp.BonusComponents.Take(earlier.Count).Select(b => b.Position));
+        }
+
+        [Fact]
+        public void TheHudTakesTouchesOnItsIconsAndShowsTheWeaponStrip()
+        {
+            gp = f.NewGame(0);
+            var strip = (IconListComponent)gp.GameUIComponent.FindControl("ILWeapons");
+            foreach (SpriteComponent icon in strip.Icons)
+                icon.Position = new Vector3(-1);
+            f.Draw();
+            Assert.All(strip.Icons.Where(i => i.Enabled), i => Assert.NotEqual(new Vector3(-1), i.Position));
+
+            strip.SelectedIcon = 2;
+            Touch(new TouchLocation(5, TouchLocationState.Pressed, new Vector2(760, 720)));
+            Assert.Equal(2, strip.SelectedIcon);
+
+            Touch(new TouchLocation(6, TouchLocationState.Pressed, new Vector2(990, 24)));
+            Assert.Contains(6, gp.UITouchIds);
+            Touch(new TouchLocation(6, TouchLocationState.Released, new Vector2(500, 300)));
+            Assert.DoesNotContain(6, gp.UITouchIds);
+            Assert.Null(f.Top<PauseScreen>());
+            Touch(new TouchLocation(7, TouchLocationState.Pressed, new Vector2(990, 24)));
+            Assert.Contains(7, gp.UITouchIds);
+            Touch(new TouchLocation(7, TouchLocationState.Released, new Vector2(990, 24)));
+            f.Step(0.1);
+            Assert.NotNull(f.Top<PauseScreen>());
+
+            IslandComponent bare = new IslandComponent(f.Game, gp, null, null, null, 0);
+            bare.Update(gp.GameTime);
+            bare.Remove();
+        }
+
+        private void Touch(TouchLocation touch)
+        {
+            InputState input = new InputState();
+            input.TouchState = new TouchCollection(new[] { touch });
+            gp.HandleInput(input);
         }
 
         [Fact]

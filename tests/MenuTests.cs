@@ -1,7 +1,9 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Input.Touch;
 using sydedor.geoGineLE;
 using Xunit;
 
@@ -155,10 +157,13 @@ namespace Tests
                 Choose(entry);
                 Assert.NotNull(f.Top<PhaseScreen>());
                 Assert.Null(f.Top<MainMenuScreen>());
-                f.Press(Keys.Enter);
+                InputState input = new InputState();
+                input.CurrentKeyboardStates[0] = new KeyboardState(Keys.Enter);
+                input.TouchState = new TouchCollection(new[] { new TouchLocation(1, TouchLocationState.Released, Vector2.Zero) });
+                f.Top<PhaseScreen>().HandleInput(input);
                 f.Step(1);
                 Assert.Null(f.Top<PhaseScreen>());
-                Assert.NotNull(f.Top<MainMenuScreen>());
+                Assert.Single(f.Manager.GetScreens().OfType<MainMenuScreen>());
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
 using sydedor.geoGineLE;
@@ -73,6 +74,20 @@ namespace Tests
             f.Step(1);
             Assert.NotNull(f.Top<PauseScreen>());
             Assert.Same(gp, f.Manager.GetGameplayScreen());
+
+            // A pause menu over a countdown keeps the countdown through Options and back.
+            CountdownScreen countdown = new CountdownScreen();
+            f.Manager.AddScreen(countdown);
+            f.Manager.AddScreen(new PauseScreen(countdown));
+            f.Step(1);
+            f.Press(Keys.Down);
+            f.Press(Keys.Enter);
+            f.Step(1);
+            f.Press(Keys.Escape);
+            f.Step(1);
+            Assert.NotNull(f.Top<PauseScreen>());
+            Assert.Contains(countdown, f.Manager.GetScreens());
+            Assert.False(countdown.IsExiting);
         }
 
         [Fact]
@@ -105,7 +120,11 @@ namespace Tests
             Assert.True(ResumeOffered());
             f.Press(Keys.Down);
             f.Press(Keys.Enter);
-            f.Step(2);
+            f.Step(0.1);
+            LoadingScreen loading = f.Top<LoadingScreen>();
+            f.Step(1.9);
+            var busy = (Microsoft.Xna.Framework.Graphics.Texture2D)typeof(LoadingScreen).GetField("busyTexture", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(loading);
+            Assert.False(busy.IsDisposed, "the loading picture outlasts the main menu");
             GameplayScreen resumed = f.Manager.GetGameplayScreen();
             Assert.NotSame(gp, resumed);
             Assert.Equal(1, resumed.Difficulty);

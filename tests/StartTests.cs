@@ -113,6 +113,19 @@ namespace Tests
             Assert.NotSame(first, again);
             Assert.False(again.IsDisposed);
             Assert.Equal(4, again.Width);
+            Assert.Same(again, content.Load<Texture2D>("textures/ui/black"));
+        }
+
+        [Fact]
+        public void ABackgroundThatClosesLeavesItsPictureToTheScreenThatSharesIt()
+        {
+            f.ResetToMainMenu();
+            BackgroundScreen second = new BackgroundScreen(Texts.T("MainMenuBackground"));
+            f.Manager.AddScreen(second);
+            second.ExitScreen();
+            f.StepUntil(() => !f.Manager.GetScreens().Contains(second), 3);
+            f.Step(1);
+            Assert.Equal(new Color(0x1b, 0x4f, 0x72), f.Draw()[5]);
         }
     }
 

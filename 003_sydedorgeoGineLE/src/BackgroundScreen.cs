@@ -36,10 +36,10 @@ namespace sydedor.geoGineLE
 		{
 			base.Dispose();
 
-			// The null check makes a repeated Dispose skip the texture.
+			// The texture belongs to the game's content manager, which caches it by name for every
+			// screen that loads it, so it is let go here, not disposed.
 			if (background != null)
 			{
-				background.Dispose();
 				background = null;
 			}
 		}

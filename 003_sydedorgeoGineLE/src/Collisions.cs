@@ -123,13 +123,15 @@ namespace sydedor.geoGineLE
 			for (int iColliderBegin = 0; iColliderBegin < Colliders.Count; iColliderBegin++)
 			{
 				ICollider testColliderBegin = Colliders[iColliderBegin];
+				bool isBeginRemoved = false;
 				// A collider that is not collision-visible starts no checks of its own, but it can
 				// still be hit as the second party by an earlier dynamic collider.
 				if (testColliderBegin.IsCollisionVisible())
 				{
-					// Starting at the next index visits each dynamic pair once. The index only
-					// advances when a handler left the list length unchanged, so after a removal
-					// the same slot is read again, now holding the following collider.
+					// Starting at the next index visits each dynamic pair once. The index stays
+					// only when a handler shortened the list, so after a removal the same slot is
+					// read again, now holding the following collider. A collider that removed
+					// itself tests nothing more, and the one that moved into its slot is next.
 					for (int iCollider = iColliderBegin + 1; iCollider < Colliders.Count; )
 					{
 						ICollider testCollider = Colliders[iCollider];
@@ -147,15 +149,20 @@ namespace sydedor.geoGineLE
 							{
 								testCollider.HandleCollision(testColliderBegin);
 							}
+							isBeginRemoved = !Colliders.Contains(testColliderBegin);
 						}
 
-						if (collidersCountOld == Colliders.Count)
+						if (isBeginRemoved)
+						{
+							break;
+						}
+						if (collidersCountOld <= Colliders.Count)
 						{
 							iCollider++;
 						}
 					}
 
-					for (int iStaticCollider = 0; iStaticCollider < StaticColliders.Count; )
+					for (int iStaticCollider = 0; iStaticCollider < StaticColliders.Count && !isBeginRemoved; )
 					{
 						ICollider testCollider = StaticColliders[iStaticCollider];
 
@@ -170,13 +177,19 @@ namespace sydedor.geoGineLE
 							{
 								testCollider.HandleCollision(testColliderBegin);
 							}
+							isBeginRemoved = !Colliders.Contains(testColliderBegin);
 						}
 
-						if (collidersCountOld == StaticColliders.Count)
+						if (collidersCountOld <= StaticColliders.Count)
 						{
 							iStaticCollider++;
 						}
 					}
+				}
+
+				if (isBeginRemoved)
+				{
+					iColliderBegin--;
 				}
 			}
 

@@ -42,7 +42,8 @@ namespace sydedor.geoGineLE
 			if (loadedAssets.ContainsKey(assetName))
 			{
 				// Graphics resources and sounds that have been disposed, e.g. after the device is
-				// lost, are read again instead of being returned dead.
+				// lost, are read again instead of being returned dead; the new copy is
+				// cached and recorded in their place.
 				T tmpAsset = (T)loadedAssets[assetName];
 
 				// check if asset is a texture because if they were retrieved when context is lost
@@ -50,17 +51,18 @@ namespace sydedor.geoGineLE
 				GraphicsResource tmpGfxResource = tmpAsset as GraphicsResource;
 				if ((tmpGfxResource != null) && tmpGfxResource.IsDisposed)
 				{
-					tmpAsset = ReadAsset<T>(assetName, null);
+					tmpAsset = ReadAsset<T>(assetName, RecordDisposableAsset);
 				}
 				else
 				{
 					SoundEffect tmpSoundEffect = tmpAsset as SoundEffect;
 					if ((tmpSoundEffect != null) && tmpSoundEffect.IsDisposed)
 					{
-						tmpAsset = ReadAsset<T>(assetName, null);
+						tmpAsset = ReadAsset<T>(assetName, RecordDisposableAsset);
 					}
 				}
 
+				loadedAssets[assetName] = tmpAsset;
 				return tmpAsset;
 			}
 

@@ -84,9 +84,10 @@ namespace sydedor.geoGineLE
         {
             base.Dispose();
 
+            // The loading screen draws this texture after this screen is gone, and the game's
+            // content manager caches it by name, so it is let go here, not disposed.
             if (loadingTexture != null)
             {
-                loadingTexture.Dispose();
                 loadingTexture = null;
             }
         }

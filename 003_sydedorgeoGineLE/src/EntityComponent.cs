@@ -360,7 +360,7 @@ namespace sydedor.geoGineLE
 
 							if (MunitionCopy != null)
 							{
-								if (Munition.Length != MunitionCopy.Length)
+								if (_entity.NumMunition.Length != MunitionCopy.Length)
 								{
 									Munition = new WeaponMunition[_entity.NumMunition.Length];
 
@@ -2142,8 +2142,8 @@ namespace sydedor.geoGineLE
                         else if (Entity.DeathBonuses != null)
 						{
 							// Roulette over this phase's bonuses listed as death bonuses, weighted
-							// by DeathProbability. A drop returns here, skipping the death
-							// entities and sound below.
+							// by DeathProbability. A drop explodes and returns here, skipping the
+							// death entities and sound below.
 							float rnd = (float)random.NextDouble();
 							float pSumm = 0;
 							foreach (var bonus in gp.CurrentPhase.Bonuses)
@@ -2155,6 +2155,7 @@ namespace sydedor.geoGineLE
 										if (rnd >= pSumm && rnd < pSumm + bonus.DeathProbability)
 										{
 											gp.AddBonus(genBonusName, Position);
+											Explosion();
 											return;
 										}
 										else

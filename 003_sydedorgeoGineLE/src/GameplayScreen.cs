@@ -541,9 +541,10 @@ namespace sydedor.geoGineLE
 				bool isAimSpriteSet = false;
 				for(byte index=0;index<24;index++)
 				{
+					// The first weapon with an aim cursor keeps it set; the sprite is looked up only when
+					// the cursor's name changes.
 					if (PlayerComponent.CurrentWeapon[index] != null &&
-					    PlayerComponent.CurrentWeapon[index].AimCursor != null &&
-					    UIAimCursor.Sprite != spriteStore[PlayerComponent.CurrentWeapon[index].AimCursor])
+					    PlayerComponent.CurrentWeapon[index].AimCursor != null)
 					{
 						if (UIAimCursorName != PlayerComponent.CurrentWeapon[index].AimCursor) 
 						{
@@ -1041,12 +1042,11 @@ namespace sydedor.geoGineLE
 				}
 			}
 			// Shuffle character numbers, Z-order, etc
-			for (int t=total-totalrandom; t<total-1; t++)
+			for (int t=BonusComponents.Count-totalrandom; t<BonusComponents.Count-1; t++)
 			{
-				// The indices assume that this phase's bonuses start at index 0, that is, the list
-				// was emptied before CreateBonuses. The X and Y values are exchanged but each
-				// bonus keeps its own Z.
-				for (int s=t+1; s<total; s++)
+				// This phase's random bonuses are the last ones in the list, after any left from
+				// earlier phases. The X and Y values are exchanged but each bonus keeps its own Z.
+				for (int s=t+1; s<BonusComponents.Count; s++)
 				{
 					if (random.Next(2)==0)
 					{
@@ -1335,9 +1335,9 @@ namespace sydedor.geoGineLE
 					}
 				}
 				// Shuffle character numbers, Z-order, etc
-				for (int t=total-totalrandom; t<total-1; t++)
+				for (int t=EnemyComponents.Count-totalrandom; t<EnemyComponents.Count-1; t++)
 				{
-					for (int s=t+1; s<total; s++)
+					for (int s=t+1; s<EnemyComponents.Count; s++)
 					{
 						if (random.Next(2)==0)
 						{
@@ -2132,12 +2132,11 @@ namespace sydedor.geoGineLE
 			Rectangle posBoundaries; 
 			if (positionBoundaries == null)
 			{
-				// The default respawn area uses ScreenBounds.Min.Y in its height, while
-				// CreatePlayer uses Max.Y for it.
+				// The default respawn area is the one CreatePlayer uses.
 				posBoundaries = new Rectangle((int)(GameUIStore.ScreenBounds.Min.X + Viewport.Width*0.2f), 
 				                              (int)(GameUIStore.ScreenBounds.Min.Y + Viewport.Height*0.2f),
 				                              (int)((GameUIStore.ScreenBounds.Max.X + Viewport.Width)*0.4f),
-				                              (int)((GameUIStore.ScreenBounds.Min.Y + Viewport.Height)*0.8f));
+				                              (int)((GameUIStore.ScreenBounds.Max.Y + Viewport.Height)*0.8f));
 			}
 			else
 			{

@@ -86,9 +86,9 @@ namespace sydedor.geoGineLE
             textShadowVector = ScreenManager.Configuration.TextShadowVector;
             viewport = ScreenManager.GraphicsDevice.Viewport.Bounds;
 
-            // Centres the title on the configured X. For example, a title 200 wide at X 400 starts
-            // at 300.
-            float titleWidht = ScreenManager.Font.MeasureString(titleString).X;
+            // Centres the title, in the font it is drawn in, on the configured X. For example, a
+            // title 200 wide at X 400 starts at 300.
+            float titleWidht = highScoreFont.MeasureString(titleString).X;
             titlePosition = new Vector2(ScreenManager.Configuration.HighScoreTitlePosition.X - titleWidht * 0.5f, ScreenManager.Configuration.HighScoreTitlePosition.Y);
 
             base.LoadContent();
@@ -97,9 +97,10 @@ namespace sydedor.geoGineLE
         public override void Dispose()
         {
             base.Dispose();
+            // The game's content manager caches the texture by name for every screen that loads
+            // it, so it is let go here, not disposed.
             if (backgroundTexture != null)
             {
-                backgroundTexture.Dispose();
                 backgroundTexture = null;
             }
         }
@@ -308,9 +309,9 @@ namespace sydedor.geoGineLE
 
         /// <summary>
         /// Reads name/score line pairs into slots from 0 upward; slots past the last pair keep
-        /// their current entries. A missing file still counts as loaded, with the defaults. If an
-        /// exception occurs, HighscoreLoaded is left as it was, and slots already read stay
-        /// overwritten.
+        /// their current entries. A missing file still counts as loaded, with the defaults. A
+        /// damaged file (a name without a score, a score that is no number, more pairs than
+        /// places) counts as loaded too, with the pairs read before the damage.
         /// </summary>
         public static void LoadHighscores()
         {
@@ -325,7 +326,7 @@ namespace sydedor.geoGineLE
                             using (StreamReader sr = new StreamReader(file))
                             {
                                 int i = 0;
-                                while (!sr.EndOfStream)
+                                while (!sr.EndOfStream && i < highscorePlaces)
                                 {
                                     String name = sr.ReadLine();
                                     String val = sr.ReadLine();
@@ -343,6 +344,8 @@ namespace sydedor.geoGineLE
             }
             catch (Exception)
             {
+                OrderGameScore();
+                HighscoreLoaded = true;
             }
 
 

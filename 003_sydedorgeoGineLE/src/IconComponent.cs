@@ -67,7 +67,12 @@ namespace sydedor.geoGineLE
                 }
             }
             else
+            {
+                // A press dragged off the icon is let go, and the icon no longer shows pressed.
+                if (isMousePreselected)
+                    TouchId = 0;
                 isMousePreselected = false;
+            }
             
             // Touch positions are compared in screen pixels, so Position and the visual center are
             // scaled here instead of the touch point.
@@ -108,6 +113,13 @@ namespace sydedor.geoGineLE
                     else
                         if (touchLocation.State == TouchLocationState.Moved && TouchId == touchLocation.Id && Dragged != null)
                             Dragged(this, new Vector2EventArgs(point));
+                }
+                else if (touchLocation.State == TouchLocationState.Released && TouchId == touchLocation.Id)
+                {
+                    // Released off the icon: the touch is let go without a click.
+                    if (gameScreen is GameplayScreen)
+                        (gameScreen as GameplayScreen).UITouchIds.Remove(TouchId);
+                    TouchId = 0;
                 }
             }
         }

@@ -108,7 +108,9 @@ namespace sydedor.geoGineLE
                 if (touchLocation.Position.X >= firstIcon.X && touchLocation.Position.Y >= firstIcon.Y && (touchLocation.Position.X <= lastIcon.X && touchLocation.Position.Y <= lastIcon.Y))
                 {
                     TouchLocation touchLocation1;
-                    touchLocation.TryGetPreviousLocation(out touchLocation1);
+                    // A new touch has no previous position and scrolls nothing.
+                    if (!touchLocation.TryGetPreviousLocation(out touchLocation1))
+                        touchLocation1 = touchLocation;
                     // Drag distance since the previous touch position, times 5, divided by the
                     // scaled step, is the number of icons scrolled; dragging toward lower
                     // coordinates raises SelectedIcon.
@@ -146,8 +148,8 @@ namespace sydedor.geoGineLE
                     icon.Draw(gameTime);
                     icon.Scale = scale;
                     to += Step;
-                    ++index2;
                 }
+                ++index2;
             }
         }
     }

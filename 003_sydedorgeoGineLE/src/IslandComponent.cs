@@ -56,11 +56,12 @@ namespace sydedor.geoGineLE
         public override void Update(GameTime gameTime)
         {
             // Wave animations advance even while the island is off screen, because culling happens
-            // only in Draw.
-            foreach (Sprite s in wavesSprites)
-            {
-                s.Update(gameTime);
-            }
+            // only in Draw. An island may have no waves, as Remove allows.
+            if (wavesSprites != null)
+                foreach (Sprite s in wavesSprites)
+                {
+                    s.Update(gameTime);
+                }
 
             base.Update(gameTime);
         }
@@ -76,7 +77,7 @@ namespace sydedor.geoGineLE
 
             // wavesSprites and IslandWaves are paired by index, so IslandWaves needs at least as
             // many entries.
-            for (int i = 0; i < wavesSprites.Length; i++)
+            for (int i = 0; wavesSprites != null && i < wavesSprites.Length; i++)
             {
                 wavesSprites[i].Draw(spriteBatch,
                     (this.Position + IslandWaves[i].Offset - gamePlayScreen.CameraPos) * Game.PositionScale, Color.White, IslandWaves[i].Rotation,

@@ -105,11 +105,11 @@ namespace sydedor.geoGineLE
 				}
 				else
 				{
-					// Otherwise the GameplayScreen is kept underneath, and a new pause menu with
-					// its background is pushed back on top.
+					// Otherwise the GameplayScreen, and the screen to restore, are kept underneath,
+					// and a new pause menu with its background is pushed back on top.
 					foreach (GameScreen screen in ScreenManager.GetScreens())
 					{
-						if (!(screen is GameplayScreen))
+						if (!(screen is GameplayScreen) && screen != screenToRestore)
 						{
 							screen.ExitScreen();
 						}

@@ -97,11 +97,11 @@ namespace sydedor.geoGineLE
 		void OptionsSelected(object sender, EventArgs e)
 		{
 			AudioManager.PlaySound("Menu Selection");
-			// The GameplayScreen is kept underneath. OptionsScreen receives screenToRestore so it
-			// can bring this pause menu back.
+			// The GameplayScreen, and the screen to restore, are kept underneath. OptionsScreen
+			// receives screenToRestore so it can bring this pause menu back.
 			foreach (GameScreen gameScreen in ScreenManager.GetScreens())
 			{
-				if (!(gameScreen is GameplayScreen))
+				if (!(gameScreen is GameplayScreen) && gameScreen != screenToRestore)
 				{
 					gameScreen.ExitScreen();
 				}

@@ -28,7 +28,7 @@ namespace sydedor.geoGineLE
     private Vector2 titlePosition, textShadowVector;
     private Rectangle viewport;
 
-    private bool videoPlayerPaused, isVideoStarted, isMousePressed;
+    private bool videoPlayerPaused, isVideoStarted, isMousePressed, isExited;
 
     private GameScreen screenToRestore;
 
@@ -81,12 +81,15 @@ namespace sydedor.geoGineLE
 
     public override void Dispose()
     {
-      // The video and the player are not disposed here. Only the texture is released.
+      // The player is disposed. The video and the texture belong to the game's content manager,
+      // which caches them by name for every screen that loads them, so neither is disposed.
       base.Dispose();
+
+      if (videoPlayer != null)
+        videoPlayer.Dispose();
 
       if (backgroundTexture != null)
       {
-        backgroundTexture.Dispose();
         backgroundTexture = null;
       }
     }
@@ -176,11 +179,14 @@ namespace sydedor.geoGineLE
     }
 
     /// <summary>
-    /// Exit can run more than once in a frame, for example through both the key and the touch
-    /// paths.
+    /// Exit can be reached more than once in a frame, for example through both the key and the
+    /// touch paths; only the first carries it out.
     /// </summary>
     private void Exit()
     {
+      if (isExited)
+        return;
+      isExited = true;
       if (ScreenManager.Game.IsActive && isVideoStarted &&
         videoPlayer.State == MediaState.Playing)
       {

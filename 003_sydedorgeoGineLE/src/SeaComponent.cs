@@ -43,6 +43,12 @@ namespace sydedor.geoGineLE {
             // Waves are rebuilt only when their count or name list size changes; otherwise
             // existing waves keep their positions and sprites.
             if (waves == null || sea.WavesPerScreen != waves.Length || sea.WaveNames.Length != Sea.WaveNames.Length) {
+                // The old waves are removed before they are replaced.
+                if (waves != null) {
+                    foreach (SpriteComponent wave in waves) {
+                        wave.Remove();
+                    }
+                }
                 waves = new SpriteComponent[sea.WavesPerScreen];
                 for (int i = 0; i < waves.Length; ++i) {
                     Sprite sprite = spriteStore[sea.WaveNames[random.Next(sea.WaveNames.Length)]];
@@ -97,9 +103,10 @@ namespace sydedor.geoGineLE {
             // fills the rest.
             if (rect.Width < Game.GraphicsDevice.Viewport.Width / scale) {
 
-                Vector2 pos = new Vector2(Sprite.FrameWidth - xmod, -gamePlayScreen.CameraPos.Y);
+                // Only the slice's X is scaled; it shares the first slice's height.
+                Vector2 pos = new Vector2((Sprite.FrameWidth - xmod) * scale, -gamePlayScreen.CameraPos.Y);
                 Rectangle rect2 = new Rectangle(0, 0, (int)(Game.GraphicsDevice.Viewport.Width / scale) - Sprite.FrameWidth + xmod, Sprite.FrameHeight);
-                spriteBatch.Draw(Sprite.SpriteSheet, pos * scale, rect2, Color.White, 0, new Vector2(VisualCenter.X, VisualCenter.Y) * Game.VisualCenterScale, scale, SpriteEffects.None, LayerDepth);
+                spriteBatch.Draw(Sprite.SpriteSheet, pos, rect2, Color.White, 0, new Vector2(VisualCenter.X, VisualCenter.Y) * Game.VisualCenterScale, scale, SpriteEffects.None, LayerDepth);
             }
 
             foreach (SpriteComponent wave in waves) {
