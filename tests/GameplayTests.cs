@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using sydedor.geoGineLE;
@@ -190,6 +191,38 @@ namespace Tests
             IslandComponent bare = new IslandComponent(f.Game, gp, null, null, null, 0);
             bare.Update(gp.GameTime);
             bare.Remove();
+        }
+
+        [Fact]
+        public void SpritesShareTheirSheetWhenCopiedAndDrawAtTheirScale()
+        {
+            gp = f.NewGame(0);
+            var store = (SpriteStore)typeof(GameplayScreen).GetField("spriteStore", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gp);
+            Sprite cursor = store["cursor"];
+            int references = (int)cursor.SpriteSheet.Tag;
+            Sprite copy = new Sprite(cursor);
+            Assert.Same(cursor.SpriteSheet, copy.SpriteSheet);
+            Assert.Equal(references + 1, (int)cursor.SpriteSheet.Tag);
+            copy.Release();
+            cursor.Release();
+
+            GraphicsDevice device = f.Game.GraphicsDevice;
+            Texture2D white = new Texture2D(device, 4, 4);
+            white.SetData(Enumerable.Repeat(Color.White, 16).ToArray());
+            Sprite doubled = new Sprite(white, new Point(1, 1), Vector3.Zero, 0, 2, false, false, TimeSpan.Zero, new BoundingBox(), 0, 0, Sprite.Effects.None);
+            using (RenderTarget2D target = new RenderTarget2D(device, 32, 32))
+            {
+                device.SetRenderTarget(target);
+                device.Clear(Color.Black);
+                f.Manager.SpriteBatch.Begin();
+                doubled.Draw(f.Manager.SpriteBatch, new Vector3(4, 4, 0));
+                f.Manager.SpriteBatch.End();
+                device.SetRenderTarget(null);
+                Color[] pixels = new Color[32 * 32];
+                target.GetData(pixels);
+                Assert.Equal(8 * 8, pixels.Count(p => p == Color.White));
+            }
+            white.Dispose();
         }
 
         private void Touch(TouchLocation touch)

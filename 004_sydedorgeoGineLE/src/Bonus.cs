@@ -31,12 +31,24 @@ namespace sydedor.geoGineLE
             SpriteName = sourceBonus.SpriteName;
             NotifySpriteName = sourceBonus.NotifySpriteName;
             NotifySoundName = sourceBonus.NotifySoundName;
+            TimeOut = sourceBonus.TimeOut;
+            Deaths = sourceBonus.Deaths;
+            DeathSounds = sourceBonus.DeathSounds;
+            DeathEffect = sourceBonus.DeathEffect;
             WeaponName = sourceBonus.WeaponName;
             ShotCount = sourceBonus.ShotCount;
+            WeaponTimeLimit = sourceBonus.WeaponTimeLimit;
             Lifes = sourceBonus.Lifes;
             Health = sourceBonus.Health;
             Money = sourceBonus.Money;
             Score = sourceBonus.Score;
+            GunPorts = sourceBonus.GunPorts;
+            ShieldHealth = sourceBonus.ShieldHealth;
+            ShieldEfficiency = sourceBonus.ShieldEfficiency;
+            ShieldTimeLimit = sourceBonus.ShieldTimeLimit;
+            ShieldShotPause = sourceBonus.ShieldShotPause;
+            ShieldSpriteName = sourceBonus.ShieldSpriteName;
+            PhaseJump = sourceBonus.PhaseJump;
             IsAutoSelect = sourceBonus.IsAutoSelect;
         }
 

@@ -219,20 +219,18 @@ namespace sydedor.geoGineLE
             sourceSprite.Scale, sourceSprite.IsCyclic, sourceSprite.IsKillSelf, sourceSprite.FrameInterval,
             sourceSprite.Collision, sourceSprite.FirstFrame, sourceSprite.FadeOut, sourceSprite.Effect)
         {
-            // Sprites that already have a texture share the source's instance; sprites without one
-            // copy the path so AddRef can load or reuse it from the cache.
-            if (sourceSprite.SpriteSheet == null)
-            {
-                this.SpriteSheetPath = sourceSprite.SpriteSheetPath;
-            }
-            else
+            // The path is copied so AddRef can load the sheet or reuse it from the cache, counting
+            // the reference. A source built from a Texture2D has only an empty path, so its copy
+            // shares the source's instance.
+            this.SpriteSheetPath = sourceSprite.SpriteSheetPath;
+            if (String.IsNullOrEmpty(this.SpriteSheetPath))
             {
                 this.SpriteSheet = sourceSprite.SpriteSheet;
             }
-            // AddRef calls LoadSheet, which throws when SpriteSheetPath is empty. A copy whose
-            // source holds a texture but has no path therefore fails here; a source built from a
-            // Texture2D has only an empty path.
-            this.AddRef();
+            else
+            {
+                this.AddRef();
+            }
             // This line needs SpriteSheet to be set, which AddRef guarantees or it throws.
             this.frameSize = new Point(this.SpriteSheet.Width / rowAndColumnAmount.X, this.SpriteSheet.Height / rowAndColumnAmount.Y);
         }
@@ -281,14 +279,18 @@ namespace sydedor.geoGineLE
 
         /// <summary>
         /// Disposes the texture and removes it from the cache no matter what the reference count
-        /// is, so other sprites that share it are left holding a disposed texture.
+        /// is, so other sprites that share it are left holding a disposed texture. A texture that
+        /// was handed in, not loaded by path, was never counted or cached.
         /// </summary>
         public void Dispose()
         {
             if (SpriteSheet != null)
             {
-                memorySize -= SpriteSheet.Width * SpriteSheet.Height * 4;
-                textures.Remove(SpriteSheet.Name);
+                if (!String.IsNullOrEmpty(SpriteSheetPath))
+                {
+                    memorySize -= SpriteSheet.Width * SpriteSheet.Height * 4;
+                    textures.Remove(SpriteSheet.Name);
+                }
                 SpriteSheet.Dispose();
                 SpriteSheet = null;
             }
@@ -398,9 +400,8 @@ namespace sydedor.geoGineLE
         /// <param name="position">2D screen position.</param>
         public void Draw(SpriteBatch spriteBatch, Vector3 position)
         {
-            // The origin is VisualCenter, and the overload below multiplies by Scale once more, so
-            // the sprite is drawn at Scale squared: Scale 2 draws at 4.
-            this.Draw(spriteBatch, position, Color.White, 0, this.VisualCenter, this.Scale, SpriteEffects.None, 0.0f);
+            // The origin is VisualCenter; the overload below applies Scale, so no more is passed.
+            this.Draw(spriteBatch, position, Color.White, 0, this.VisualCenter, 1.0f, SpriteEffects.None, 0.0f);
         }
         /// <summary>
         /// Draw the sprite on the screen.
@@ -410,7 +411,7 @@ namespace sydedor.geoGineLE
         /// <param name="layerDepth">Depth of the object on the screen (pixel or Vector3.Z).</param>
         public void Draw(SpriteBatch spriteBatch, Vector3 position, float layerDepth)
         {
-            this.Draw(spriteBatch, position, Color.White, 0.0f, VisualCenter, this.Scale, SpriteEffects.None, layerDepth);
+            this.Draw(spriteBatch, position, Color.White, 0.0f, VisualCenter, 1.0f, SpriteEffects.None, layerDepth);
         }
 
         /// <summary>
@@ -535,18 +536,19 @@ namespace sydedor.geoGineLE
 
         /// <summary>
         /// Appends the records from the given store.
-        /// Appending stops at the first record whose key already exists.
+        /// A record whose key already exists is skipped; this store's record stays.
         /// </summary>
         /// <param name="spriteStore">SpriteStore to append.</param>
         public void Add(SpriteStore spriteStore)
         {
             try
             {
-                // Adding stops at the first duplicate key; the records added before it stay, and
-                // the rest are skipped without an error.
                 foreach (KeyValuePair<string, Sprite> kvp in spriteStore.Sprites)
                 {
-                    this.Sprites.Add(kvp.Key, kvp.Value);
+                    if (!this.Sprites.ContainsKey(kvp.Key))
+                    {
+                        this.Sprites.Add(kvp.Key, kvp.Value);
+                    }
                 }
             }
             catch (Exception)
