@@ -123,16 +123,16 @@ namespace sydedor.geoGineLE
             }
         }
         /// <summary>
-        /// Each variation is loaded on its 0 to 1 reference step, so one AddRef loads all
-        /// variations of the sound. Throws KeyNotFoundException if LoadSound has not run for the
-        /// name.
+        /// Each variation not loaded yet is loaded, so one AddRef loads all variations of the
+        /// sound; one that PlaySound loaded on the fly is kept. Throws KeyNotFoundException if
+        /// LoadSound has not run for the name.
         /// </summary>
         public static void AddRef(string soundName)
         {
             SoundInstanceDesc[] soundInstanceDescs = audioManager.soundBank[soundName];
             for (int index = 0; index < soundInstanceDescs.Length; index++)
             {
-                if (soundInstanceDescs[index].NumReferences == 0)
+                if (soundInstanceDescs[index].SoundEffect == null)
                 {
                     Microsoft.Xna.Framework.Audio.SoundEffect soundEffect = audioManager.Game.Content.Load<Microsoft.Xna.Framework.Audio.SoundEffect>(soundAssetLocation + soundInstanceDescs[index].Sound.Paths[index]);
 

@@ -93,7 +93,7 @@ namespace sydedor.geoGineLE
 				}
 				else
 				{
-					isExiting = false;
+					isExitingGame = false;
 					ScreenManager.Game.SaveGameState();
 					ScreenManager.Game.Exit();
 				}

@@ -175,9 +175,10 @@ namespace sydedor.geoGineLE
         {
             Keys key = NewKeyPress(controllingPlayer, out playerIndex);
             Input.ControlSubdeviceDesc controlSubdeviceDesc = Input.FindKey(key);
-            // These calls reassign playerIndex, so on return it comes from the Shift lookup, not
-            // from the key press. Either Shift key selects AsciiHi.
-            bool isShift = IsKeyDown(Keys.LeftShift, controllingPlayer, out playerIndex) || IsKeyDown(Keys.RightShift, controllingPlayer, out playerIndex);
+            // The Shift lookup has its own player index, so playerIndex stays the one that pressed
+            // the key. Either Shift key selects AsciiHi.
+            PlayerIndex shiftPlayerIndex;
+            bool isShift = IsKeyDown(Keys.LeftShift, controllingPlayer, out shiftPlayerIndex) || IsKeyDown(Keys.RightShift, controllingPlayer, out shiftPlayerIndex);
             char selAscii = isShift ? controlSubdeviceDesc.AsciiHi : controlSubdeviceDesc.AsciiLo;
             // The cast to byte keeps only the low 8 bits of the character.
             return (byte)selAscii;

@@ -295,7 +295,10 @@ namespace sydedor.geoGineLE
                             switch (MenuEntries[i].Type)
                             {
                                 case MenuEntry.Types.EditControl:
-                                    controlPreselectedEntry = selectedEntry;
+                                    // The clicked entry is selected and armed for key capture.
+                                    MenuEntries[selectedEntry].Cursor = -1;
+                                    selectedEntry = i;
+                                    controlPreselectedEntry = i;
                                     MenuEntries[i].Cursor = MenuEntries[i].Text.Length;
                                     break;
                                 case MenuEntry.Types.EditLine:
@@ -479,8 +482,9 @@ namespace sydedor.geoGineLE
             // Draw the menu title off the top of the screen
             Vector2 position = TitlePosition;
 
-            // The origin is half the scaled text size, so the title is centred on TitlePosition.
-            Vector2 titleOrigin = font.MeasureString(MenuTitle) * .5f * ScreenManager.Game.PositionScale;
+            // The origin is half the text size, in the text's own units, so the title is centred
+            // on TitlePosition.
+            Vector2 titleOrigin = font.MeasureString(MenuTitle) * .5f;
             Color titleColor = ScreenManager.Configuration.MenuUnselectedColor * TransitionAlpha;
             const float titleScale = 1.25f;
 

@@ -53,11 +53,11 @@ namespace sydedor.geoGineLE
         {
             // Picks the first item whose limit exceeds Progress*100, or the last sprite otherwise.
             // For example Progress 0.5 with limits 30,70 gives the second sprite. An exact match
-            // moves on to the next sprite.
+            // keeps the sprite of that limit.
             Sprite = barItemTypes[barItemTypes.Length - 1].Sprite;
             for (int i = 0; i < barItemTypes.Length - 1; i++)
             {
-                if (Progress * 100 < barItemTypes[i].ProgressLimit)
+                if (Progress * 100 <= barItemTypes[i].ProgressLimit)
                 {
                     Sprite = barItemTypes[i].Sprite;
                     break;

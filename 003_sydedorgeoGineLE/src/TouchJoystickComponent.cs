@@ -67,9 +67,8 @@ namespace sydedor.geoGineLE
                     }
 
                     // Dividing by Range maps full lever travel to length 1; farther touches are
-                    // clamped to 1. With Range at 0 this division gives infinite or NaN
-                    // components.
-                    Value = distVec / Range;
+                    // clamped to 1. A lever with no travel (Range 0) gives the direction alone.
+                    Value = Range > 0 ? distVec / Range : distVec;
                     if (Value.Length() > 1f)
                         Value.Normalize();
                     touch = true;
@@ -80,7 +79,7 @@ namespace sydedor.geoGineLE
                 {
                     if (TouchId == touchLocation.Id)
                     {
-                        Value = distVec / Range;
+                        Value = Range > 0 ? distVec / Range : distVec;
                         if (Value.Length() > 1f)
                             Value.Normalize();
                         touch = true;
@@ -111,15 +110,15 @@ namespace sydedor.geoGineLE
 
             if (TouchId != 0 && LeverClickSprite != null)
             {
-                // Lever is drawn offset by Value scaled back to pixels, slightly in front of the
-                // base.
+                // Lever is drawn offset by Value scaled back to pixels, which are screen pixels
+                // already, slightly in front of the base.
                 Vector3 offset = new Vector3(Value * Range, 0);
-                LeverClickSprite.Draw((spriteBatch), (Position + offset) * Game.PositionScale, Color.White * Alpha, Rotation, LeverClickSprite.VisualCenter * Game.VisualCenterScale, Scale * Game.SpriteScale, SpriteEffects, LayerDepthCorrected - 0.001f);
+                LeverClickSprite.Draw((spriteBatch), Position * Game.PositionScale + offset, Color.White * Alpha, Rotation, LeverClickSprite.VisualCenter * Game.VisualCenterScale, Scale * Game.SpriteScale, SpriteEffects, LayerDepthCorrected - 0.001f);
             }
             else if (LeverSprite != null)
             {
                 Vector3 offset = new Vector3(Value * Range, 0);
-                LeverSprite.Draw(spriteBatch, (Position + offset) * Game.PositionScale, Color.White * Alpha, Rotation, LeverSprite.VisualCenter * Game.VisualCenterScale, Scale * Game.SpriteScale, SpriteEffects, LayerDepthCorrected - 0.001f);
+                LeverSprite.Draw(spriteBatch, Position * Game.PositionScale + offset, Color.White * Alpha, Rotation, LeverSprite.VisualCenter * Game.VisualCenterScale, Scale * Game.SpriteScale, SpriteEffects, LayerDepthCorrected - 0.001f);
             }
         }
 
