@@ -205,6 +205,8 @@ namespace Tests
             Assert.Equal(references + 1, (int)cursor.SpriteSheet.Tag);
             copy.Release();
             cursor.Release();
+            cursor.Dispose();
+            Assert.False(store["cursor"].SpriteSheet.IsDisposed, "a disposed sheet is read again");
 
             GraphicsDevice device = f.Game.GraphicsDevice;
             Texture2D white = new Texture2D(device, 4, 4);
