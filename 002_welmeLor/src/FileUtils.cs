@@ -10,7 +10,7 @@ namespace welmeLor {
             try {
 
                 string  compareFilePath = Path.GetFullPath(partialPath.Replace('/', Path.DirectorySeparatorChar));
-                DirectoryInfo dirInfo   = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(partialPath)));
+                DirectoryInfo dirInfo   = new DirectoryInfo(Path.GetDirectoryName(compareFilePath));
                 
                 foreach (FileInfo fileInfo in dirInfo.EnumerateFiles()) {
                     if (fileInfo.FullName == compareFilePath) {

@@ -38,10 +38,7 @@ namespace sydedor.geoGineLE
 
 			// The texture belongs to the game's content manager, which caches it by name for every
 			// screen that loads it, so it is let go here, not disposed.
-			if (background != null)
-			{
-				background = null;
-			}
+			background = null;
 		}
 
 		public override void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)

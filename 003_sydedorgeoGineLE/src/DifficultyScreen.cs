@@ -86,10 +86,7 @@ namespace sydedor.geoGineLE
 
             // The loading screen draws this texture after this screen is gone, and the game's
             // content manager caches it by name, so it is let go here, not disposed.
-            if (loadingTexture != null)
-            {
-                loadingTexture = null;
-            }
+            loadingTexture = null;
         }
 
 		#endregion

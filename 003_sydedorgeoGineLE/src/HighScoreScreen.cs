@@ -99,10 +99,7 @@ namespace sydedor.geoGineLE
             base.Dispose();
             // The game's content manager caches the texture by name for every screen that loads
             // it, so it is let go here, not disposed.
-            if (backgroundTexture != null)
-            {
-                backgroundTexture = null;
-            }
+            backgroundTexture = null;
         }
 
 
@@ -337,16 +334,14 @@ namespace sydedor.geoGineLE
                         }
                     }
                 }
-
-                OrderGameScore();
-
-                HighscoreLoaded = true;
             }
             catch (Exception)
             {
-                OrderGameScore();
-                HighscoreLoaded = true;
             }
+
+            OrderGameScore();
+
+            HighscoreLoaded = true;
 
 
         }

@@ -88,10 +88,7 @@ namespace sydedor.geoGineLE
       if (videoPlayer != null)
         videoPlayer.Dispose();
 
-      if (backgroundTexture != null)
-      {
-        backgroundTexture = null;
-      }
+      backgroundTexture = null;
     }
 
     public override void HandleInput(InputState input)
