@@ -89,7 +89,7 @@ namespace welmeLor {
                     //Allow all assembly versions during deserialization.
                     deserializer.Binder = new AllowAllAssemblyVersionsDeserializationBinder();
                     deserializer.AssemblyFormat = FormatterAssemblyStyle.Simple;
-                    rval = (object)deserializer.Deserialize(stream);
+                    rval = deserializer.Deserialize(stream);
                 }
             } catch (Exception ex) {
             }
