@@ -259,7 +259,6 @@ namespace sydedor.geoGineLE
                         // Memory is counted only when the texture is first loaded, not on each
                         // cache hit.
                         memorySize += SpriteSheet.Width * SpriteSheet.Height * 4;
-                        SpriteSheet.Tag = 0;
                         // A fresh load starts with a count of one for this sprite. Name stores the
                         // cache key so Dispose and DisposeReleased can remove the entry.
                         SpriteSheet.Tag = 1;
