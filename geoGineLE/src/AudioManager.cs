@@ -254,7 +254,7 @@ namespace sydedor.geoGineLE
         {
             if (audioManager.soundBank.ContainsKey(soundName))
             {
-                SoundInstanceDesc soundInstanceDesc = (SoundInstanceDesc)audioManager[soundName];
+                SoundInstanceDesc soundInstanceDesc = audioManager[soundName];
                 if (soundInstanceDesc.SoundEffect == null)
                 {
                     Microsoft.Xna.Framework.Audio.SoundEffect soundEffect = audioManager.Game.Content.Load<Microsoft.Xna.Framework.Audio.SoundEffect>(soundAssetLocation + soundInstanceDesc.Sound.Paths[soundInstanceDesc.Index]);

@@ -1572,7 +1572,7 @@ namespace sydedor.geoGineLE
 
         private bool EmitShot(byte trigger, int currentPort, Vector3 target, float rotation)
         {
-            geoGineLEGame gl = gameScreen.ScreenManager.Game as geoGineLEGame;
+            geoGineLEGame gl = gameScreen.ScreenManager.Game;
             GameplayScreen gp = gameScreen as GameplayScreen;
 
             if (gunPorts[currentPort] != null)
@@ -2023,7 +2023,7 @@ namespace sydedor.geoGineLE
                     case Sprite.Effects.Fade:
                         if (Entity.Deaths != null)
                         {
-                            waves = new SpriteComponent(Game, (GameScreen)gp, spriteStore[Entity.Deaths[random.Next(Entity.Deaths.Length)]], SpriteEffects) {Position = Position, LayerDepth = 0.5f };
+                            waves = new SpriteComponent(Game, gp, spriteStore[Entity.Deaths[random.Next(Entity.Deaths.Length)]], SpriteEffects) {Position = Position, LayerDepth = 0.5f };
                             // The fade lasts as long as the death animation: FrameCount *
                             // FrameInterval seconds, or 1 second without one.
                             Sprite.FadeOut = waves.Sprite.FrameCount * (float)waves.Sprite.FrameInterval.TotalSeconds;

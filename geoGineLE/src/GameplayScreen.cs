@@ -218,10 +218,10 @@ namespace sydedor.geoGineLE
 			
 			// Sprites is a comma-separated list of store assets. The first one becomes the store,
 			// and the rest are merged into it before Initialize.
-			spriteStore = (SpriteStore)ScreenManager.Game.Content.Load<SpriteStore>(ScreenManager.Game.Sprites.Split(',')[0]);
+			spriteStore = ScreenManager.Game.Content.Load<SpriteStore>(ScreenManager.Game.Sprites.Split(',')[0]);
 			for(int index=1;index<ScreenManager.Game.Sprites.Split(',').Length;index++)
 			{
-				spriteStore.Add((SpriteStore)ScreenManager.Game.Content.Load<SpriteStore>(ScreenManager.Game.Sprites.Split(',')[index]));
+				spriteStore.Add(ScreenManager.Game.Content.Load<SpriteStore>(ScreenManager.Game.Sprites.Split(',')[index]));
 			}
 			spriteStore.Initialize(ScreenManager.Game.Content);
 			
@@ -723,7 +723,7 @@ namespace sydedor.geoGineLE
 					for(int i=start;i<island.Count;i++)
 					{
 						Vector3 position = new Vector3(randomIndex*stepsize+random.Next(maxrandom)-stepsize*0.5f, 
-						                               (float)random.Next(Viewport.Height), 0) + phaseStart;
+						                               random.Next(Viewport.Height), 0) + phaseStart;
 						islands.Add(CreateIsland(island, position));
 						islandIndex++;
 						randomIndex++;
@@ -892,7 +892,7 @@ namespace sydedor.geoGineLE
 					for(int i=start;i<animal.Count;i++)
 					{
 						Vector3 position = new Vector3(randomIndex*stepsize+random.Next(maxrandom)-stepsize*0.5f, 
-						                               (float)random.Next(Viewport.Height), 0) + phaseStart;
+						                               random.Next(Viewport.Height), 0) + phaseStart;
 						animals.Add(CreateAnimal(animal, position, random));
 						animalIndex++;
 						randomIndex++;
@@ -1036,7 +1036,7 @@ namespace sydedor.geoGineLE
 				for(int i=start;i<bonus.Count;i++)
 				{
 					AddBonus(bonus.BonusName, new Vector3(randomIndex*stepsize+random.Next(maxrandom)+stepsize*0.5f, 
-					            (float)random.Next(Viewport.Height), 0) + phaseStart);
+					            random.Next(Viewport.Height), 0) + phaseStart);
 					bonusIndex++;
 					randomIndex++;
 				}
@@ -1324,7 +1324,7 @@ namespace sydedor.geoGineLE
 						// Random enemies get the entity's altitude as Z, while enemies with a set
 						// position use the Z from the phase data.
 						Vector3 pos = new Vector3(randomIndex*stepsize+random.Next(maxrandom)-stepsize*0.5f, 
-						            (float)random.Next(Viewport.Height), entity.Altitude) + phaseStart;
+						            random.Next(Viewport.Height), entity.Altitude) + phaseStart;
 						EntityComponent entityComponent = CreateEntity(entity, pos);
 						entityComponent.TrajectoryBase = pos;
 						entityComponent.Trajectory = enemy.Trajectory;
@@ -1521,7 +1521,7 @@ namespace sydedor.geoGineLE
 				// Collisions are solved only after every object has moved this frame.
 				Collisions.Solve();
 				
-				GameUIComponent.SetProgress("PBHealth", (float)PlayerComponent.Health/PlayerComponent.Entity.Health);
+				GameUIComponent.SetProgress("PBHealth", PlayerComponent.Health/PlayerComponent.Entity.Health);
 				GameUIComponent.SetControlText("TScore", Score.ToString());
 				GameUIComponent.SetControlText("TMoney", Money.ToString());
 				GameUIComponent.SetControlText("TLifes", Lifes.ToString());

@@ -96,8 +96,8 @@ namespace sydedor.geoGineLE
                 // The strip runs from half the enabled icons before Position to the rest after it;
                 // with 5 enabled and Step (40,0), it spans X from Position.X-80 to Position.X+120,
                 // in scaled units.
-                Vector3 firstIcon = (Position - (float)(numEnabled / 2) * Step) * Game.PositionScale;
-                Vector3 lastIcon = (Position + (float)(numEnabled - numEnabled / 2) * Step) * Game.PositionScale;
+                Vector3 firstIcon = (Position - (numEnabled / 2) * Step) * Game.PositionScale;
+                Vector3 lastIcon = (Position + (numEnabled - numEnabled / 2) * Step) * Game.PositionScale;
                 // The strip has no thickness along the cross axis, so one step is added there to
                 // give the touch area height (or width).
                 if (Math.Abs(Step.X) > Math.Abs(Step.Y))
@@ -130,7 +130,7 @@ namespace sydedor.geoGineLE
         public override void Draw(GameTime gameTime)
         {
             Vector3 to = Position;
-            to -= (float)(numEnabled / 2) * Step;
+            to -= (numEnabled / 2) * Step;
             int index2 = 0;
             for (int index1 = 0; index1 < Icons.Count; ++index1)
             {

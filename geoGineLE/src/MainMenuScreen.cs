@@ -93,9 +93,7 @@ namespace sydedor.geoGineLE
             // Add entries to the menu.
             MenuEntries.Add(newGameMenuEntry);
 
-            // ScreenManager.Game must be a geoGineLEGame; otherwise game is null and the next line
-            // throws.
-            geoGineLEGame game = ScreenManager.Game as geoGineLEGame;
+            geoGineLEGame game = ScreenManager.Game;
             
             // Resume is offered only when a saved "GameState" entry exists.
             if (game.State.ContainsKey("GameState"))

@@ -116,11 +116,11 @@ namespace sydedor.geoGineLE
                             // If there is no ": ", editing starts just after the first ':'. If
                             // there is no colon at all, IndexOf gives -1, so textStart is 0 and
                             // the whole text is editable.
-                            textStart = text.IndexOf(':') + (int)1;
+                            textStart = text.IndexOf(':') + 1;
                         }
                         else
                         {
-                            textStart += (int)2; // reset cursor to next char after colon and space
+                            textStart += 2; // reset cursor to next char after colon and space
                         }
                         // cursorPos means different things here. A positive Y is a character code
                         // to insert at the cursor. A negative Y is a backspace. A zero Y moves the
@@ -128,7 +128,7 @@ namespace sydedor.geoGineLE
                         if (cursorPos.Y > 0)
                         {
                             text = text.Insert(Cursor, ((char)((int)cursorPos.Y)).ToString());
-                            Cursor += (int)1;
+                            Cursor += 1;
                         }
                         else if (cursorPos.Y < 0)
                         {
@@ -269,7 +269,7 @@ namespace sydedor.geoGineLE
             float pulsate = manager.Configuration.MenuSelectedEffect == GameConfiguration.MenuEffects.Waving ? (float)Math.Sin(time * 6) + 1 : 0;
             float scale = 1 + pulsate * 0.05f * selectionFade;
             // Modify the alpha to fade text out during transitions.
-            textcolor = new Color((int)textcolor.R, (int)textcolor.G, (int)textcolor.B) * screen.TransitionAlpha;
+            textcolor = new Color(textcolor.R, textcolor.G, textcolor.B) * screen.TransitionAlpha;
 
             // Draw text, centered on the middle of each line.
             SpriteBatch spriteBatch = manager.SpriteBatch;
@@ -347,7 +347,7 @@ namespace sydedor.geoGineLE
                 case Types.Text:
                 case Types.EditLine:
                 case Types.Label:
-                    return (int)screen.ScreenManager.Font.LineSpacing;
+                    return screen.ScreenManager.Font.LineSpacing;
                 case Types.Slider:
                     Vector2 size = screen.ScreenManager.Font.MeasureString(Text);
                     // A slider needs its label height plus the taller of bar and knob, converted

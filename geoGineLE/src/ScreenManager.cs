@@ -105,8 +105,8 @@ namespace sydedor.geoGineLE
 
         public void ResetScreenBoundingBox()
         {
-            ScreenSizeUnscaled = new Vector2((float)GraphicsDevice.Viewport.Width / Game.PositionScale,
-                                             (float)GraphicsDevice.Viewport.Height / Game.PositionScale);
+            ScreenSizeUnscaled = new Vector2(GraphicsDevice.Viewport.Width / Game.PositionScale,
+                                             GraphicsDevice.Viewport.Height / Game.PositionScale);
             // Covers the screen in unscaled units from the origin, with a Z range of -100 to 100
             // around the 2D plane.
             ScreenBoundingBox = new BoundingBox(
