@@ -325,7 +325,7 @@ namespace sydedor.geoGineLE
             gs.Money += Money;
 
             if (NotifySprite != null)
-                gs.BonusNotify = new LaunchedComponent(Game, gs, NotifySprite, SpriteEffects.None) { Position = this.Position, Velocity = new Vector3(0, -10, 0), LayerDepth = 0.06f, KillSelfTime = new TimeSpan(0, 0, 2) + gs.GameTime.TotalGameTime };
+                gs.BonusNotify = new LaunchedComponent(Game, gs, NotifySprite, SpriteEffects.None) { Position = this.Position, Velocity = new Vector3(0, -10, 0), LayerDepth = GameConstants.DepthBonusNotify, KillSelfTime = new TimeSpan(0, 0, 2) + gs.GameTime.TotalGameTime };
 
             if(NotifySound != null)
                 AudioManager.PlaySound(NotifySound);

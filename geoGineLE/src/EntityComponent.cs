@@ -348,7 +348,7 @@ namespace sydedor.geoGineLE
                             for (int move = 0; move < _entity.Behaviours[behaviour].Moves.Length; move++)
                             {
                                 Sprite sprite = spriteStore[_entity.Behaviours[behaviour].Moves[move].SpriteName];
-                                moves[behaviour][move] = new SpriteComponent(Game, gameScreen, sprite, SpriteEffects) { LayerDepth = 0.5f };
+                                moves[behaviour][move] = new SpriteComponent(Game, gameScreen, sprite, SpriteEffects) { LayerDepth = GameConstants.DepthEntity };
                             }
                         }
 
@@ -408,7 +408,7 @@ namespace sydedor.geoGineLE
 						if (_entity.Waves.Length > 0)
                         {
                             Wave = _entity.Waves[random.Next(_entity.Waves.Length)];
-                            waves = new SpriteComponent(Game, gameScreen, spriteStore[Wave.SpriteName], SpriteEffects) { LayerDepth = 0.95f };
+                            waves = new SpriteComponent(Game, gameScreen, spriteStore[Wave.SpriteName], SpriteEffects) { LayerDepth = GameConstants.DepthWave };
                         }
                         else
                         {
@@ -418,7 +418,7 @@ namespace sydedor.geoGineLE
 						if (_entity.MoveWaves.Length > 0)
 						{
 							MoveWave = _entity.MoveWaves[random.Next(_entity.MoveWaves.Length)];
-							moveWaves = new SpriteComponent(Game, gameScreen, spriteStore[MoveWave.SpriteName], SpriteEffects) { LayerDepth = 0.95f };
+							moveWaves = new SpriteComponent(Game, gameScreen, spriteStore[MoveWave.SpriteName], SpriteEffects) { LayerDepth = GameConstants.DepthWave };
 						}
 						else
 						{
@@ -1210,7 +1210,7 @@ namespace sydedor.geoGineLE
 
                     if (ShieldSprite != null && ShieldShotPauseTimeEnd < gp.GameTime.TotalGameTime && ShieldTimeLimit >= gp.GameTime.TotalGameTime && ShieldHealth > 0)
                     {
-                        ShieldSprite.Draw(spriteBatch, (Position - gp.CameraPos) * Game.PositionScale, Color.White, Rotation, ShieldSprite.VisualCenter * Game.VisualCenterScale, Scale * Game.SpriteScale, SpriteEffects, 0.09f);
+                        ShieldSprite.Draw(spriteBatch, (Position - gp.CameraPos) * Game.PositionScale, Color.White, Rotation, ShieldSprite.VisualCenter * Game.VisualCenterScale, Scale * Game.SpriteScale, SpriteEffects, GameConstants.DepthShield);
                     }
 				}
 
@@ -2023,7 +2023,7 @@ namespace sydedor.geoGineLE
                     case Sprite.Effects.Fade:
                         if (Entity.Deaths != null)
                         {
-                            waves = new SpriteComponent(Game, gp, spriteStore[Entity.Deaths[random.Next(Entity.Deaths.Length)]], SpriteEffects) {Position = Position, LayerDepth = 0.5f };
+                            waves = new SpriteComponent(Game, gp, spriteStore[Entity.Deaths[random.Next(Entity.Deaths.Length)]], SpriteEffects) {Position = Position, LayerDepth = GameConstants.DepthEntity };
                             // The fade lasts as long as the death animation: FrameCount *
                             // FrameInterval seconds, or 1 second without one.
                             Sprite.FadeOut = waves.Sprite.FrameCount * (float)waves.Sprite.FrameInterval.TotalSeconds;
@@ -2045,7 +2045,7 @@ namespace sydedor.geoGineLE
                         if (Entity.Deaths != null)
                         {
                             Sprite = spriteStore[Entity.Deaths[random.Next(Entity.Deaths.Length)]];
-                            LayerDepth = 0.5f;
+                            LayerDepth = GameConstants.DepthEntity;
                         }
                         else
                         {

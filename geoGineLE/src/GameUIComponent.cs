@@ -102,7 +102,7 @@ namespace sydedor.geoGineLE
 				Texts[n++] = new TextDisplayComponent(game, font)
 				{
 					Position = item.Position,
-					LayerDepth = 0.02f,
+					LayerDepth = GameConstants.DepthText,
 					Text = item.BindingName == null ? "" : sydedor.geoGineLE.Texts.T(item.BindingName)
 				};
 			}

@@ -417,7 +417,7 @@ namespace sydedor.geoGineLE
 			// The player starts 20% of the way across the view and halfway down it, lifted by the
 			// entity's altitude.
 			PlayerComponent.Position = new Vector3(CameraPos.X+Viewport.Width*0.2f, CameraPos.Y+Viewport.Height*0.5f, CameraPos.Z+playerEntity.Altitude);
-			PlayerComponent.LayerDepth = 0.5f;
+			PlayerComponent.LayerDepth = GameConstants.DepthEntity;
 			ResetPlayerPos();
 			PlayerComponent.RepaireCreationPosition(new Rectangle((int)(GameUIStore.ScreenBounds.Min.X + Viewport.Width*0.2f), 
 			                                                      (int)(GameUIStore.ScreenBounds.Min.Y + Viewport.Height*0.2f),
@@ -621,7 +621,7 @@ namespace sydedor.geoGineLE
 				if (SeaComponent == null) 
 				{
 					SeaComponent = new SeaComponent(ScreenManager.Game, this, spriteStore, CurrentPhase.Sea, CurrentPhase.ScrollSpeed*ScreenManager.Game.PositionScale);
-					SeaComponent.LayerDepth = 0.951f;
+					SeaComponent.LayerDepth = GameConstants.DepthSea;
 				}
 				else
 				{
@@ -925,7 +925,7 @@ namespace sydedor.geoGineLE
 			launchedComponent.Velocity = flip ? animal.Velocity : -animal.Velocity;
 			// Flying animals are drawn near the front and the others just behind the islands and
 			// entities at 0.5. The sea sits further back at 0.951.
-			launchedComponent.LayerDepth = animal.IsFlying ? 0.05f : 0.94f;
+			launchedComponent.LayerDepth = animal.IsFlying ? GameConstants.DepthFlyingAnimal : GameConstants.DepthFloutingAnimal;
 			launchedComponent.Enabled = true; launchedComponent.Visible = true;
 			
 			return launchedComponent;
@@ -1196,7 +1196,7 @@ namespace sydedor.geoGineLE
 		{
 			HitComponent hitComponent = new HitComponent(ScreenManager.Game, this, spriteStore[hitName], SpriteEffects.None);
 			hitComponent.Position = position;
-			hitComponent.LayerDepth = 0.07f;
+			hitComponent.LayerDepth = GameConstants.DepthHit;
 			HitComponents.Add(hitComponent);
 		}
 		
@@ -1358,7 +1358,7 @@ namespace sydedor.geoGineLE
 			                                                      spriteStore, SpriteEffects.FlipHorizontally, weaponStore, 
 			                                                      entity, entity.Team);
 			entityComponent.Position = pos;			
-			entityComponent.LayerDepth = 0.5f;
+			entityComponent.LayerDepth = GameConstants.DepthEntity;
 			// New entities move left at the maximum speed of their first behaviour, so every
 			// entity needs at least one behaviour.
 			entityComponent.Velocity = new Vector3(-entity.Behaviours[0].MaxSpeed, 0, 0);
@@ -1993,7 +1993,7 @@ namespace sydedor.geoGineLE
 					0f,
 					Vector2.Zero,
 					SpriteEffects.None,
-					0.01f);
+					GameConstants.DepthScreenFade);
 			}
 		}
 		

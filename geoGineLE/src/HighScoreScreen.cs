@@ -176,9 +176,9 @@ namespace sydedor.geoGineLE
             // Every string is drawn twice: first a shadow copy shifted by TextShadowVector at
             // depth 0.03, then the text itself at 0.02.
             spriteBatch.DrawString(highScoreFont, titleString, (titlePosition + textShadowVector) * ScreenManager.Game.PositionScale,
-                                           ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
+                                           ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
             spriteBatch.DrawString(highScoreFont, titleString, titlePosition * ScreenManager.Game.PositionScale,
-                                          ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                                          ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
 
 
 
@@ -194,25 +194,25 @@ namespace sydedor.geoGineLE
                     // sits at 220 before scaling by PositionScale.
                     Vector2 placePosition = new Vector2(ScreenManager.Configuration.HighScorePlaceLeft, i * ScreenManager.Configuration.HighScoreVerticalStep + ScreenManager.Configuration.HighScoreTop);
                     spriteBatch.DrawString(highScoreFont, GetPlaceString(i), (placePosition + textShadowVector) * ScreenManager.Game.PositionScale,
-                                                   ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
+                                                   ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
 
                     spriteBatch.DrawString(highScoreFont, GetPlaceString(i), placePosition * ScreenManager.Game.PositionScale,
-                                                  ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                                                  ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
 
                     placePosition.X = ScreenManager.Configuration.HighScoreNameLeft;
                     spriteBatch.DrawString(highScoreFont, highScore[i].Key, (placePosition + textShadowVector) * ScreenManager.Game.PositionScale,
-                                                   ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
+                                                   ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
 
                     spriteBatch.DrawString(highScoreFont, highScore[i].Key, placePosition * ScreenManager.Game.PositionScale,
-                                                  ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                                                  ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
 
                     placePosition.X = ScreenManager.Configuration.HighScoreScoreLeft;
 
                     spriteBatch.DrawString(highScoreFont, highScore[i].Value.ToString(), (placePosition + textShadowVector) * ScreenManager.Game.PositionScale,
-                                                   ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
+                                                   ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
 
                     spriteBatch.DrawString(highScoreFont, highScore[i].Value.ToString(), placePosition * ScreenManager.Game.PositionScale,
-                                                  ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                                                  ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
                 }
             }
 

@@ -81,7 +81,7 @@ namespace sydedor.geoGineLE
             {
                 wavesSprites[i].Draw(spriteBatch,
                     (this.Position + IslandWaves[i].Offset - gamePlayScreen.CameraPos) * Game.PositionScale, Color.White, IslandWaves[i].Rotation,
-                    wavesSprites[i].VisualCenter * Game.VisualCenterScale, wavesSprites[i].Scale * Game.SpriteScale, IslandWaves[i].SpriteEffect, 0.95f);
+                    wavesSprites[i].VisualCenter * Game.VisualCenterScale, wavesSprites[i].Scale * Game.SpriteScale, IslandWaves[i].SpriteEffect, GameConstants.DepthWave);
             }
 
             base.Draw(gameTime);

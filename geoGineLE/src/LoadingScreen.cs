@@ -108,9 +108,9 @@ namespace sydedor.geoGineLE
                 float centerX = ScreenManager.Configuration.MainMenuPosition.X - messageWidth * 0.5f;
                 Vector2 messagePosition = new Vector2(centerX, ScreenManager.Configuration.HighScoreTitlePosition.Y);
                 spriteBatch.DrawString(loadingFont, message, (messagePosition + ScreenManager.Configuration.TextShadowVector) * ScreenManager.Game.PositionScale,
-                                               ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
+                                               ScreenManager.Configuration.MenuShadowColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
                 spriteBatch.DrawString(loadingFont, message, messagePosition * ScreenManager.Game.PositionScale,
-                                              ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                                              ScreenManager.Configuration.MenuUnselectedColor, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
 
             }
 

@@ -295,8 +295,8 @@ namespace sydedor.geoGineLE
                     string editLine = text + (Cursor >= 0 ? "|" : "") + Input.FindKey((Keys)Value).Name;
                     // The shadow copy is offset by TextShadowVector and drawn at layer depth 0.03,
                     // and the text at 0.02. Every text type below uses the same pairing.
-                    spriteBatch.DrawString(font, editLine, (position + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
-                    spriteBatch.DrawString(font, editLine, position * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                    spriteBatch.DrawString(font, editLine, (position + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
+                    spriteBatch.DrawString(font, editLine, position * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
                     break;
                 case Types.EditLine:
                     string pline;
@@ -309,20 +309,20 @@ namespace sydedor.geoGineLE
                     {
                         pline = text;
                     }
-                    spriteBatch.DrawString(font, pline, (position + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
-                    spriteBatch.DrawString(font, pline, position * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                    spriteBatch.DrawString(font, pline, (position + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
+                    spriteBatch.DrawString(font, pline, position * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
                     break;
                 case Types.Text:
                 case Types.Label:
-                    spriteBatch.DrawString(font, text, (position + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
-                    spriteBatch.DrawString(font, text, position * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                    spriteBatch.DrawString(font, text, (position + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
+                    spriteBatch.DrawString(font, text, position * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
                     break;
                 case Types.Slider:
                     Vector2 sliderSize = screen.ScreenManager.Font.MeasureString(Text);
                     // The label is centered over the wider of the label and the bar.
                     Vector2 sliderOrigin = new Vector2((GetWidth(screen) - sliderSize.X) * 0.5f, 0);
-                    spriteBatch.DrawString(font, text, (position + sliderOrigin + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
-                    spriteBatch.DrawString(font, text, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+                    spriteBatch.DrawString(font, text, (position + sliderOrigin + screen.ScreenManager.Configuration.TextShadowVector) * screen.ScreenManager.Game.PositionScale, manager.Configuration.MenuShadowColor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
+                    spriteBatch.DrawString(font, text, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
                     // The bar sits one text height below the label.
                     sliderOrigin = new Vector2(0, sliderSize.Y);
                     spriteBatch.Draw(texture, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale, null, Color.White, 0, Vector2.Zero, screen.ScreenManager.Game.SpriteScale, SpriteEffects.None, 0.03f);

@@ -495,10 +495,10 @@ namespace sydedor.geoGineLE
             // is drawn behind.
             spriteBatch.DrawString(font, MenuTitle, (position + ScreenManager.Configuration.TextShadowVector) * ScreenManager.Game.PositionScale,
                                    ScreenManager.Configuration.MenuShadowColor, 0,
-                                   titleOrigin, titleScale * ScreenManager.Game.TextScale, SpriteEffects.None, .03f);
+                                   titleOrigin, titleScale * ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
 
             spriteBatch.DrawString(font, MenuTitle, position * ScreenManager.Game.PositionScale, titleColor, 0,
-                                   titleOrigin, titleScale * ScreenManager.Game.TextScale, SpriteEffects.None, .02f);
+                                   titleOrigin, titleScale * ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
         }
 
 

@@ -269,9 +269,9 @@ namespace sydedor.geoGineLE
         string text = Texts.T(textName);
         Vector2 position = new Vector2(titlePosition.X - font.MeasureString(text).X * 0.5f, titlePosition.Y);
         ScreenManager.SpriteBatch.DrawString(font, text, (position + textShadowVector) * ScreenManager.Game.PositionScale,
-          ScreenManager.Configuration.MenuShadowColor * TransitionAlpha, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.03f);
+          ScreenManager.Configuration.MenuShadowColor * TransitionAlpha, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthTextShadow);
         ScreenManager.SpriteBatch.DrawString(font, text, position * ScreenManager.Game.PositionScale,
-          ScreenManager.Configuration.MenuUnselectedColor * TransitionAlpha, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, 0.02f);
+          ScreenManager.Configuration.MenuUnselectedColor * TransitionAlpha, 0, Vector2.Zero, ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
       }
     }
   }
