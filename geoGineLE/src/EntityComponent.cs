@@ -480,7 +480,7 @@ namespace sydedor.geoGineLE
         /// Up to 100 random spots in boundaries are tried, relative to the camera, until the
         /// entity's box grown by 20% per side misses every island.
         /// </summary>
-        public void RepaireCreationPosition(Rectangle boundaries)
+        public void RepairCreationPosition(Rectangle boundaries)
         {
             GameplayScreen gs = gameScreen as GameplayScreen;
 
@@ -823,9 +823,9 @@ namespace sydedor.geoGineLE
                 float cosRot = QMath.Cos(towerRotation);
                 // cos(π/4) ≈ 0.707 squashes the rotated Y offset to match the tilted view of the
                 // turret.
-                float screentTilt = QMath.Cos(MathHelper.PiOver4);
+                float screenTilt = QMath.Cos(MathHelper.PiOver4);
                 Vector3 rotatedGunPortPos = new Vector3(gunPortPos.X * cosRot - gunPortPos.Y * sinRot,
-                                                        (gunPortPos.X * sinRot + gunPortPos.Y * cosRot) * screentTilt,
+                                                        (gunPortPos.X * sinRot + gunPortPos.Y * cosRot) * screenTilt,
                                                         gunPortPos.Z);
                 position = Position + rotatedGunPortPos * Scale + entityBehaviour.Towers[tower].Position;
                 rotation = Rotation + angle + towerRotation;
@@ -1958,7 +1958,7 @@ namespace sydedor.geoGineLE
                 if (Entity.Mass == 0)
                 {
                     Rectangle boundaries = new Rectangle((int)(gp.GameUIStore.ScreenBounds.Min.X + gp.Viewport.Width * 0.2f), (int)(gp.GameUIStore.ScreenBounds.Min.Y + gp.Viewport.Height * 0.2f), (int)((gp.GameUIStore.ScreenBounds.Max.X + gp.Viewport.Width) * 0.4f), (int)((gp.GameUIStore.ScreenBounds.Max.Y + gp.Viewport.Height) * 0.8f));
-                    RepaireCreationPosition(boundaries);
+                    RepairCreationPosition(boundaries);
                 }
             }
             else

@@ -10,13 +10,13 @@ namespace sydedor.geoGineLE {
         public const float DepthEntity = 0.5f;
         public const float DepthWaveSinking = 0.08f;
         public const float DepthShield = 0.09f;
-        public const float DepthFloutingAnimal = 0.94f;
+        public const float DepthFloatingAnimal = 0.94f;
         /// <summary>
         /// Waves at 0.95 draw just in front of the sea at 0.951.
         /// </summary>
         public const float DepthWave = 0.95f;
         public const float DepthSea = 0.951f;
-        public const float DepthBackround = 0.9999f;
+        public const float DepthBackground = 0.9999f;
         public const float DepthBlank = 1f;
         public const float DepthDebug = 0.0f;
         public const float DepthScreenFade = 0.01f;

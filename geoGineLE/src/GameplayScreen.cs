@@ -419,7 +419,7 @@ namespace sydedor.geoGineLE
 			PlayerComponent.Position = new Vector3(CameraPos.X+Viewport.Width*0.2f, CameraPos.Y+Viewport.Height*0.5f, CameraPos.Z+playerEntity.Altitude);
 			PlayerComponent.LayerDepth = GameConstants.DepthEntity;
 			ResetPlayerPos();
-			PlayerComponent.RepaireCreationPosition(new Rectangle((int)(GameUIStore.ScreenBounds.Min.X + Viewport.Width*0.2f), 
+			PlayerComponent.RepairCreationPosition(new Rectangle((int)(GameUIStore.ScreenBounds.Min.X + Viewport.Width*0.2f), 
 			                                                      (int)(GameUIStore.ScreenBounds.Min.Y + Viewport.Height*0.2f),
 			                                                      (int)((GameUIStore.ScreenBounds.Max.X + Viewport.Width)*0.4f),
 			                                                      (int)((GameUIStore.ScreenBounds.Max.Y + Viewport.Height)*0.8f)));
@@ -925,7 +925,7 @@ namespace sydedor.geoGineLE
 			launchedComponent.Velocity = flip ? animal.Velocity : -animal.Velocity;
 			// Flying animals are drawn near the front and the others just behind the islands and
 			// entities at 0.5. The sea sits further back at 0.951.
-			launchedComponent.LayerDepth = animal.IsFlying ? GameConstants.DepthFlyingAnimal : GameConstants.DepthFloutingAnimal;
+			launchedComponent.LayerDepth = animal.IsFlying ? GameConstants.DepthFlyingAnimal : GameConstants.DepthFloatingAnimal;
 			launchedComponent.Enabled = true; launchedComponent.Visible = true;
 			
 			return launchedComponent;
@@ -2232,7 +2232,7 @@ namespace sydedor.geoGineLE
 				}
 				// The player is moved into the given area, or into the default area when none is
 				// passed.
-				PlayerComponent.RepaireCreationPosition(posBoundaries);
+				PlayerComponent.RepairCreationPosition(posBoundaries);
 			}
 		}
 		

@@ -88,8 +88,8 @@ namespace sydedor.geoGineLE
 
             // Centres the title, in the font it is drawn in, on the configured X. For example, a
             // title 200 wide at X 400 starts at 300.
-            float titleWidht = highScoreFont.MeasureString(titleString).X;
-            titlePosition = new Vector2(ScreenManager.Configuration.HighScoreTitlePosition.X - titleWidht * 0.5f, ScreenManager.Configuration.HighScoreTitlePosition.Y);
+            float titleWidth = highScoreFont.MeasureString(titleString).X;
+            titlePosition = new Vector2(ScreenManager.Configuration.HighScoreTitlePosition.X - titleWidth * 0.5f, ScreenManager.Configuration.HighScoreTitlePosition.Y);
 
             base.LoadContent();
         }

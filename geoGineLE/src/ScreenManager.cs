@@ -577,19 +577,19 @@ namespace sydedor.geoGineLE
                     int width = background.Width * viewport.Height / background.Height;
                     Rectangle dest = new Rectangle((viewport.Width - width) / 2, 0, width, viewport.Height);
 
-                    this.spriteBatch.Draw(background, dest, null, Color.White * transitionAlpha, 0, Vector2.Zero, SpriteEffects.None, GameConstants.DepthBackround);
+                    this.spriteBatch.Draw(background, dest, null, Color.White * transitionAlpha, 0, Vector2.Zero, SpriteEffects.None, GameConstants.DepthBackground);
                 }
                 else if (viewport.Width * background.Height < background.Width * viewport.Height)
                 {
                     // Background is too wide, let's scale it by X to fit
                     int height = background.Height * viewport.Width / background.Width;
                     Rectangle dest = new Rectangle(0, (viewport.Height - height) / 2, viewport.Width, height);
-                    this.spriteBatch.Draw(background, dest, null, Color.White * transitionAlpha, 0, Vector2.Zero, SpriteEffects.None, GameConstants.DepthBackround);
+                    this.spriteBatch.Draw(background, dest, null, Color.White * transitionAlpha, 0, Vector2.Zero, SpriteEffects.None, GameConstants.DepthBackground);
                 }
                 else
                 {
                     // Aspect ratios match, just paint and everything's fine
-                    this.spriteBatch.Draw(background, viewport, null, Color.White * transitionAlpha, 0, Vector2.Zero, SpriteEffects.None, GameConstants.DepthBackround);
+                    this.spriteBatch.Draw(background, viewport, null, Color.White * transitionAlpha, 0, Vector2.Zero, SpriteEffects.None, GameConstants.DepthBackground);
                 }
             }
         }
