@@ -107,17 +107,17 @@ namespace sydedor.geoGineLE
 
                 if (touchLocation.Position.X >= firstIcon.X && touchLocation.Position.Y >= firstIcon.Y && (touchLocation.Position.X <= lastIcon.X && touchLocation.Position.Y <= lastIcon.Y))
                 {
-                    TouchLocation touchLocation1;
+                    TouchLocation previousLocation;
                     // A new touch has no previous position and scrolls nothing.
-                    if (!touchLocation.TryGetPreviousLocation(out touchLocation1))
-                        touchLocation1 = touchLocation;
+                    if (!touchLocation.TryGetPreviousLocation(out previousLocation))
+                        previousLocation = touchLocation;
                     // Drag distance since the previous touch position, times 5, divided by the
                     // scaled step, is the number of icons scrolled; dragging toward lower
                     // coordinates raises SelectedIcon.
                     if (Math.Abs(Step.X) > Math.Abs(Step.Y))
-                        SelectedIcon -= (int)((touchLocation.Position.X - touchLocation1.Position.X) * 5 / (Step.X * Game.PositionScale));
+                        SelectedIcon -= (int)((touchLocation.Position.X - previousLocation.Position.X) * 5 / (Step.X * Game.PositionScale));
                     else
-                        SelectedIcon -= (int)((touchLocation.Position.Y - touchLocation1.Position.Y) * 5 / (Step.Y * Game.PositionScale));
+                        SelectedIcon -= (int)((touchLocation.Position.Y - previousLocation.Position.Y) * 5 / (Step.Y * Game.PositionScale));
 
                     // Clamped to a valid index; with an empty list this yields 0 even though no
                     // icon exists.
@@ -131,13 +131,12 @@ namespace sydedor.geoGineLE
         {
             Vector3 to = Position;
             to -= (numEnabled / 2) * Step;
-            int index2 = 0;
-            for (int index1 = 0; index1 < Icons.Count; ++index1)
+            for (int offset = 0; offset < Icons.Count; ++offset)
             {
                 // Starts half the enabled count before SelectedIcon and wraps around the list, so
                 // the selected icon lands at Position; adding Icons.Count keeps the modulo operand
                 // non-negative.
-                SpriteComponent icon = Icons[(SelectedIcon + index2 - numEnabled / 2 + Icons.Count) % Icons.Count];
+                SpriteComponent icon = Icons[(SelectedIcon + offset - numEnabled / 2 + Icons.Count) % Icons.Count];
                 if (icon.Enabled)
                 {
                     icon.Position = to * Game.PositionScale;
@@ -149,7 +148,6 @@ namespace sydedor.geoGineLE
                     icon.Scale = scale;
                     to += Step;
                 }
-                ++index2;
             }
         }
     }

@@ -50,8 +50,8 @@ namespace sydedor.geoGineLE
         /// <summary>
         /// Slider bar texture and slider knob texture.
         /// </summary>
-        Texture2D texture;
-        Texture2D texture2;
+        Texture2D barTexture;
+        Texture2D buttonTexture;
 
         /// <summary>
         /// The position at which this entries text cursor should be drawn This is set by the MenuScreen
@@ -178,9 +178,9 @@ namespace sydedor.geoGineLE
                     // Turns pointer X into a 0..1 fraction of the bar's width in layout units. For
                     // example, a 200 px bar at VisualCenterScale 2 spans 100 units, so a pointer
                     // 25 units right of Position gives 0.25. Points off either end leave Value
-                    // unchanged and raise nothing. This needs texture, which only the
+                    // unchanged and raise nothing. This needs barTexture, which only the
                     // five-argument constructor sets.
-                    float sliderCursor = (cursorPos.X - Position.X) / (texture.Width / screen.ScreenManager.Game.VisualCenterScale);
+                    float sliderCursor = (cursorPos.X - Position.X) / (barTexture.Width / screen.ScreenManager.Game.VisualCenterScale);
                     if (sliderCursor >= 0 && sliderCursor <= 1)
                     {
                         Value = sliderCursor;
@@ -222,12 +222,12 @@ namespace sydedor.geoGineLE
             Value = (int)value;
             Cursor = -1;
         }
-        public MenuEntry(Types type, string text, Texture2D texture, Texture2D texture2, float value)
+        public MenuEntry(Types type, string text, Texture2D barTexture, Texture2D buttonTexture, float value)
         {
             Type = type;
             Text = text;
-            this.texture = texture;
-            this.texture2 = texture2;
+            this.barTexture = barTexture;
+            this.buttonTexture = buttonTexture;
             Value = value;
             Cursor = -1;
         }
@@ -325,11 +325,11 @@ namespace sydedor.geoGineLE
                     spriteBatch.DrawString(font, text, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale, textcolor, 0, Vector2.Zero, scale * screen.ScreenManager.Game.TextScale, SpriteEffects.None, GameConstants.DepthText);
                     // The bar sits one text height below the label.
                     sliderOrigin = new Vector2(0, sliderSize.Y);
-                    spriteBatch.Draw(texture, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale, null, Color.White, 0, Vector2.Zero, screen.ScreenManager.Game.SpriteScale, SpriteEffects.None, 0.03f);
+                    spriteBatch.Draw(barTexture, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale, null, Color.White, 0, Vector2.Zero, screen.ScreenManager.Game.SpriteScale, SpriteEffects.None, 0.03f);
                     // The knob's center sits at Value along the bar and is centered vertically on
                     // it, in sprite-scaled pixels. For example, bar width 200, Value 0.5 and knob
                     // width 20 give an offset of 100 - 10 = 90.
-                    spriteBatch.Draw(texture2, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale + new Vector2(texture.Width * Value - texture2.Width * 0.5f, (texture.Height - texture2.Height) * 0.5f) * screen.ScreenManager.Game.SpriteScale, null, Color.White, 0, Vector2.Zero, screen.ScreenManager.Game.SpriteScale, SpriteEffects.None, 0.02f);
+                    spriteBatch.Draw(buttonTexture, (position + sliderOrigin) * screen.ScreenManager.Game.PositionScale + new Vector2(barTexture.Width * Value - buttonTexture.Width * 0.5f, (barTexture.Height - buttonTexture.Height) * 0.5f) * screen.ScreenManager.Game.SpriteScale, null, Color.White, 0, Vector2.Zero, screen.ScreenManager.Game.SpriteScale, SpriteEffects.None, 0.02f);
                     break;
             }
 
@@ -352,7 +352,7 @@ namespace sydedor.geoGineLE
                     Vector2 size = screen.ScreenManager.Font.MeasureString(Text);
                     // A slider needs its label height plus the taller of bar and knob, converted
                     // to layout units by VisualCenterScale.
-                    return (int)(size.Y + Math.Max(texture.Height, texture2.Height) / screen.ScreenManager.Game.VisualCenterScale);
+                    return (int)(size.Y + Math.Max(barTexture.Height, buttonTexture.Height) / screen.ScreenManager.Game.VisualCenterScale);
                 default:
                     return 0;
             }
@@ -377,7 +377,7 @@ namespace sydedor.geoGineLE
                 case Types.Slider:
                     Vector2 size = screen.ScreenManager.Font.MeasureString(Text);
                     // A slider is as wide as the wider of its label and its scaled textures.
-                    return (int)Math.Max(Math.Max(texture.Width, texture2.Width) / screen.ScreenManager.Game.VisualCenterScale, size.X);
+                    return (int)Math.Max(Math.Max(barTexture.Width, buttonTexture.Width) / screen.ScreenManager.Game.VisualCenterScale, size.X);
                 default:
                     return 0;
             }
