@@ -181,7 +181,7 @@ namespace sydedor.geoGineLE
 
 						// 24 triggers, matching the size of CurrentWeapon; each trigger is reset
 						// to its best usable weapon for the new ports.
-						for (byte trigger = 0; trigger < 24; trigger++)
+						for (byte trigger = 0; trigger < GameConfiguration.MaxTriggers; trigger++)
 						{
 							SelectWeapon(trigger, null, false, true);
 						}
@@ -465,11 +465,11 @@ namespace sydedor.geoGineLE
             WeaponStore = weaponStore;
 			Team = team;
             SpriteEffects = spriteEffects;
-            CurrentWeapon = new Weapon[24];
+            CurrentWeapon = new Weapon[GameConfiguration.MaxTriggers];
             shots = new List<ShotComponent>();
             Entity = entity;
 
-            for (byte trigger = 0; trigger < 24; trigger++)
+            for (byte trigger = 0; trigger < GameConfiguration.MaxTriggers; trigger++)
             {
                 SelectWeapon(trigger, null, false, true);
             }
@@ -1013,7 +1013,7 @@ namespace sydedor.geoGineLE
 
             HandleInput(Velocity, gameTime);
 
-			for (byte trigger = 0; trigger < 24; trigger++)
+			for (byte trigger = 0; trigger < GameConfiguration.MaxTriggers; trigger++)
             {
                 if (isInView && moves != null)
                 {

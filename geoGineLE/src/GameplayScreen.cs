@@ -429,9 +429,9 @@ namespace sydedor.geoGineLE
 			
 			// Weapon selectors
 			UIIconBonus = GameUIComponent.FindControl("IBonus") as IconComponent;
-			UIIconWeaponNames = new string[24];
-			UIIconWeapons = new IconComponent[24];
-			UITMunitions = new TextDisplayComponent[24];
+			UIIconWeaponNames = new string[GameConfiguration.MaxTriggers];
+			UIIconWeapons = new IconComponent[GameConfiguration.MaxTriggers];
+			UITMunitions = new TextDisplayComponent[GameConfiguration.MaxTriggers];
 			for(int index=0;index<UIIconWeapons.Length;index++)
 			{
 				UIIconWeapons[index] = GameUIComponent.FindControl("IWeapon"+(index+1)) as IconComponent;
@@ -478,7 +478,7 @@ namespace sydedor.geoGineLE
 			{
 				TouchJoystickMove.Dragged += MoveSelected;
 			}
-			UIIconWeaponSwitchs = new IconComponent[24];
+			UIIconWeaponSwitchs = new IconComponent[GameConfiguration.MaxTriggers];
 			for(int index=0;index<UIIconWeapons.Length;index++)
 			{
 				UIIconWeaponSwitchs[index] = GameUIComponent.FindControl("IWeaponSwitch"+(index+1)) as IconComponent;
@@ -502,7 +502,7 @@ namespace sydedor.geoGineLE
 		
 		void Fire1Selected (object sender, Vector2EventArgs e)
 		{
-			for(byte switchIdx=8;switchIdx<=11;switchIdx++)
+			for(byte switchIdx=GameConfiguration.Fire1TriggerMin;switchIdx<=GameConfiguration.Fire1TriggerMax;switchIdx++)
 			{
 				PlayerComponent.Shoot(switchIdx, null);
 			}
@@ -510,7 +510,7 @@ namespace sydedor.geoGineLE
 		
 		void Fire2Selected (object sender, Vector2EventArgs e)
 		{
-			for(byte switchIdx=12;switchIdx<=15;switchIdx++)
+			for(byte switchIdx=GameConfiguration.Fire2TriggerMin;switchIdx<=GameConfiguration.Fire2TriggerMax;switchIdx++)
 			{
 				PlayerComponent.Shoot(switchIdx, null);
 			}
@@ -524,7 +524,7 @@ namespace sydedor.geoGineLE
 		private void WeaponSwitchSelected (object sender, Vector2EventArgs e)
 		{
 			IconComponent iconComponent = sender as IconComponent;
-			for(byte index=0;index<24;index++)
+			for(byte index=0;index<GameConfiguration.MaxTriggers;index++)
 			{
 				if (iconComponent == UIIconWeaponSwitchs[index])
 				{
@@ -539,7 +539,7 @@ namespace sydedor.geoGineLE
 			if (UIAimCursor != null)
 			{
 				bool isAimSpriteSet = false;
-				for(byte index=0;index<24;index++)
+				for(byte index=0;index<GameConfiguration.MaxTriggers;index++)
 				{
 					// The first weapon with an aim cursor keeps it set; the sprite is looked up only when
 					// the cursor's name changes.
@@ -570,7 +570,7 @@ namespace sydedor.geoGineLE
 			{
 				UIIconBonus.Update(GameTime);
 			}
-			for(byte index=0;index<24;index++)
+			for(byte index=0;index<GameConfiguration.MaxTriggers;index++)
 			{
 				if (UIIconWeapons[index] != null && 
 					PlayerComponent.CurrentWeapon[index] != null && 
@@ -1803,7 +1803,7 @@ namespace sydedor.geoGineLE
 				Vector3 relMousePos = new Vector3(mouseState.X, mouseState.Y, 0)/ScreenManager.Game.PositionScale + CameraPos;
 				// The left mouse button fires trigger slots 0 to 3 and the right button fires
 				// slots 4 to 7. The aim cursor only moves when a shot is actually fired.
-				for(byte switchIdx=0;switchIdx<=3;switchIdx++)
+				for(byte switchIdx=GameConfiguration.TapTriggerMin;switchIdx<=GameConfiguration.TapTriggerMax;switchIdx++)
 				{
 					if (PlayerComponent.Shoot(switchIdx, relMousePos))
 					{
@@ -1815,7 +1815,7 @@ namespace sydedor.geoGineLE
 			if (Game.IsActive && mouseState.RightButton == ButtonState.Pressed)
 			{
 				Vector3 relMousePos = new Vector3(mouseState.X, mouseState.Y, 0)/ScreenManager.Game.PositionScale + CameraPos;
-				for(byte switchIdx=4;switchIdx<=7;switchIdx++)
+				for(byte switchIdx=GameConfiguration.DragTriggerMin;switchIdx<=GameConfiguration.DragTriggerMax;switchIdx++)
 				{
 					if (PlayerComponent.Shoot(switchIdx, relMousePos))
 					{
@@ -1829,19 +1829,19 @@ namespace sydedor.geoGineLE
 			{
 				// The first fire key uses slots 8 to 11, the same as the JFire1 joystick, and the
 				// second uses 12 to 15, the same as JFire2.
-				for(byte switchIdx=8;switchIdx<=11;switchIdx++)
+				for(byte switchIdx=GameConfiguration.Fire1TriggerMin;switchIdx<=GameConfiguration.Fire1TriggerMax;switchIdx++)
 				{
 					PlayerComponent.Shoot(switchIdx, null);
 				}
 			}
 			if(input.IsKeyDown(Game.ControlKeyFire[1], null, out playerIndex))
 			{
-				for(byte switchIdx=12;switchIdx<=15;switchIdx++)
+				for(byte switchIdx=GameConfiguration.Fire2TriggerMin;switchIdx<=GameConfiguration.Fire2TriggerMax;switchIdx++)
 				{
 					PlayerComponent.Shoot(switchIdx, null);
 				}
 			}
-			for(byte switchIdx=0;switchIdx<24;switchIdx++)
+			for(byte switchIdx=0;switchIdx<GameConfiguration.MaxTriggers;switchIdx++)
 			{
 				if(input.IsNewKeyPress(Game.ControlKeyWeaponSwitch[switchIdx], null, out playerIndex))
 				{
@@ -1911,7 +1911,7 @@ namespace sydedor.geoGineLE
 						// button, while a shorter tap fires slots 0 to 3.
 						if ((GameTime.TotalGameTime-TapFireStartTime).TotalSeconds >= 1)
 						{
-							for(byte switchIdx=4;switchIdx<=7;switchIdx++)
+							for(byte switchIdx=GameConfiguration.DragTriggerMin;switchIdx<=GameConfiguration.DragTriggerMax;switchIdx++)
 							{
 								if (PlayerComponent.Shoot(switchIdx, relTouchPos))
 								{
@@ -1922,7 +1922,7 @@ namespace sydedor.geoGineLE
 						}
 						else
 						{
-							for(byte switchIdx=0;switchIdx<=3;switchIdx++)
+							for(byte switchIdx=GameConfiguration.TapTriggerMin;switchIdx<=GameConfiguration.TapTriggerMax;switchIdx++)
 							{
 								if (PlayerComponent.Shoot(switchIdx, relTouchPos))
 								{

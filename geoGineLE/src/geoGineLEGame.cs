@@ -130,7 +130,7 @@ namespace sydedor.geoGineLE
       ControlKeyDown = Keys.None;
       // Only the first two fire keys are saved and loaded in the options file.
       ControlKeyFire = new Keys[4];
-      ControlKeyWeaponSwitch = new Keys[24];
+      ControlKeyWeaponSwitch = new Keys[GameConfiguration.MaxTriggers];
 
       graphics.IsFullScreen = false;
       graphics.SupportedOrientations = DisplayOrientation.LandscapeRight;
