@@ -1634,7 +1634,7 @@ namespace sydedor.geoGineLE
 					textDisplayComponent.Position = gameOverTextPosition;
 					textDisplayComponent.Text = Texts.T("GameOver");
 					textDisplayComponent.TextColor = Configuration.GameOverColor;
-					textDisplayComponent.DrawOrder = 50;
+					textDisplayComponent.DrawOrder = GameConstants.HUDDrawOrder;
 					ScreenManager.Game.Components.Add(textDisplayComponent);
 				}
 			}
